@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace ZenbeVo.Desktop.Helpers;
+
+internal sealed record EmsCleanupResult(
+    IReadOnlyList<string> Deleted,
+    IReadOnlyList<string> Failed)
+{
+    internal static EmsCleanupResult Empty { get; } =
+        new(Array.Empty<string>(), Array.Empty<string>());
+}
+
+internal static class EmsEstimateCleanup
+{
+    internal static EmsCleanupResult DeleteOldEstimateFiles(
+        string path,
+        int days,
+        DateTime? nowUtc = null)
+    {
+        // A non-positive days value or a missing folder deletes nothing.
+        if (string.IsNullOrWhiteSpace(path) || days <= 0 || !Directory.Exists(path))
+            return EmsCleanupResult.Empty;
+        var cutoffUtc = (nowUtc ?? DateTime.UtcNow).AddDays(-days);
+        FileInfo[] files;
+        try
+        {
+            // Zero-length files and names of four characters or fewer are excluded, so the
+            // extension cut in GetEstimatePrefix never empties a name.
+            files=new DirectoryInfo(path).GetFiles("*",SearchOption.TopDirectoryOnly)
+                .Where(file=>file.Length>0&&!string.IsNullOrWhiteSpace(file.Name)
+                    &&file.Name.Length>4)
+                .ToArray();
+        }
+        catch
+        {
+            return EmsCleanupResult.Empty;
+        }
+
+        // Age is judged only by the .ENV file; every file sharing its prefix is deleted with it,
+        // whatever its own age.
+        var envFiles=files.Where(file=>file.Extension.Equals(".ENV",StringComparison.OrdinalIgnoreCase))
+            .ToArray();
+        if(envFiles.Length==0)
+            return EmsCleanupResult.Empty;
+
+        var deleted=new List<string>();
+        var failed=new List<string>();
+        foreach(var envFile in envFiles.Where(file=>file.LastWriteTimeUtc<cutoffUtc))
+        {
+            var prefix=GetEstimatePrefix(envFile.Name);
+            foreach(var matching in files.Where(file=>file.Name
+                .ToUpperInvariant().StartsWith(prefix,StringComparison.Ordinal)))
+            {
+                try
+                {
+                    // A file that fails to delete is recorded and the rest are still tried.
+                    matching.Delete();
+                    deleted.Add(matching.Name);
+                }
+                catch
+                {
+                    failed.Add(matching.Name);
+                }
+            }
+        }
+        return new EmsCleanupResult(deleted,failed);
+    }
+
+    private static string GetEstimatePrefix(string fileName)
+    {
+        var name=fileName.ToUpperInvariant();
+        // Drops a four-character extension, for example "ABC123.ENV" becomes "ABC123".
+        return name[..^4];
+    }
+}

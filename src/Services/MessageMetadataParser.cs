@@ -32,7 +32,7 @@ internal static partial class MessageMetadataParser
         if (DateTimeOffset.TryParseExact(normalised, "yyyy-MM-dd HH:mm:ss zzz",
             System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out var parsed))
-            return DateTime.SpecifyKind(parsed.DateTime, DateTimeKind.Utc);
+            return parsed.UtcDateTime;
 
         return null;
     }

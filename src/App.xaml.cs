@@ -200,7 +200,7 @@ namespace ZenbeVo.Desktop
                 // The registry scope must be set before anything reads preferences; the migration,
                 // the language and the FIX_M_C value below all depend on it.
                 prefs.ConfigureScope(UseLocalMachineRegistry);
-                JavaRegistrationMigrator.TryMigrate(UseLocalMachineRegistry);
+                JavaRegistrationMigrator.TryMigrate(UseLocalMachineRegistry, overwrite: false);
                 _host.Services.GetRequiredService<ILocalizationService>().ApplySavedLanguage(prefs);
                 var globalState = _host.Services.GetRequiredService<IGlobalState>();
                 // The fix-m-c launch option overrides GlobalState's value only when it is
@@ -238,7 +238,7 @@ namespace ZenbeVo.Desktop
                     // its own prompts; it is shown again afterwards only if the app is not
                     // starting in the background.
                     _splashWindow.Hide();
-                    var upgradeResult = await upgradeCoordinator.CheckAsync(clientName, stationName, machineId);
+                    var upgradeResult = await upgradeCoordinator.CheckAsync(clientName, stationName, machineId, force: false);
                     // When an upgrade must be installed, startup stops here, before licence
                     // validation.
                     if (WorkstationUpgradeFlow.ShouldExit(upgradeResult))

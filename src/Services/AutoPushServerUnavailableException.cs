@@ -7,6 +7,13 @@ namespace ZenbeVo.Desktop.Services;
 /// </summary>
 public sealed class AutoPushServerUnavailableException : IOException
 {
+    public AutoPushServerUnavailableException(string stage, int? statusCode)
+        : base($"Required {stage} failed; server unavailable (HTTP status {statusCode?.ToString() ?? "unavailable"}).")
+    {
+        Stage = stage;
+        StatusCode = statusCode;
+    }
+
     public string Stage { get; }
 
     public int? StatusCode { get; }

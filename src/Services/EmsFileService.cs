@@ -908,7 +908,7 @@ public class EmsFileService : IEmsFileService
     /// Parse failures go to ParseIntOrDefault rather than throwing, unlike ParseJavaInt.
     /// </summary>
     private static int Int(Dictionary<string, string> record, string key)
-        => DbfReader.ParseIntOrDefault(Text(record, key));
+        => DbfReader.ParseIntOrDefault(Text(record, key), 0);
 
     /// <summary>
     /// An unparsable or missing value gives 0.

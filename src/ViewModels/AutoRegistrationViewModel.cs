@@ -8,19 +8,6 @@ using ZenbeVo.Desktop.Services;
 namespace ZenbeVo.Desktop.ViewModels;
 
 /// <summary>
-/// How the client picker finished: registered, deferred to the manual form, or cancelled.
-/// </summary>
-public enum AutoRegistrationOutcome
-{
-    /// <summary>
-    /// Manual is the default value, so Outcome reads as Manual until a command sets it.
-    /// </summary>
-    Manual,
-    Registered,
-    Cancelled,
-}
-
-/// <summary>
 /// Client picker for workstation registration. Picking a client and confirming registers
 /// through <c>RegisterWithKey</c>; the "Other" entry defers to the manual form.
 /// </summary>

@@ -44,7 +44,7 @@ public partial class LineItemModel : ObservableObject
         nameof(RowBackground),
         nameof(IsAmtAfterDiscCritical),
         nameof(CanShowEditedHighlights))]
-    private ProcessType _action = ProcessType.To_Order;
+    private ProcessType _action = ProcessType.Include;
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(RowBackground))] private string _orderMatchBackground = "Transparent";
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasOrderedQuantity), nameof(IsQuantityReadOnly), nameof(QuantityDisplay), nameof(QuantityOptions), nameof(RemainingOrderableQuantity))] private int _orderedQuantity;
@@ -67,10 +67,10 @@ public partial class LineItemModel : ObservableObject
     public string DisplayDescription => IsSupplement ? $"[{LineInd}] {Description}" : Description;
     public bool HasOrderedQuantity => OrderedQuantity > 0;
     /// <summary>
-    /// Quantity can be edited only when the line is To_Order and part of it has already been
+    /// Quantity can be edited only when the line is Include and part of it has already been
     /// ordered. In every other state it is read-only.
     /// </summary>
-    public bool IsQuantityReadOnly => Action != ProcessType.To_Order || !HasOrderedQuantity;
+    public bool IsQuantityReadOnly => Action != ProcessType.Include || !HasOrderedQuantity;
     public bool HasPartsSources => !string.IsNullOrWhiteSpace(PartsSourceDisplay);
     public bool HasNonPositiveAmount => Amount <= 0;
     public string RowForeground => HasNonPositiveAmount ? "#FF0000" : "#000000";
@@ -78,7 +78,7 @@ public partial class LineItemModel : ObservableObject
     /// Edit highlights appear only on included lines with a positive Amount. Lines that are
     /// skipped, left unchanged, zero or negative never show an edit.
     /// </summary>
-    public bool CanShowEditedHighlights => Action == ProcessType.To_Order && Amount > 0;
+    public bool CanShowEditedHighlights => Action == ProcessType.Include && Amount > 0;
     public bool IsTypeEdited => CanShowEditedHighlights && !string.Equals(PartsTypeName, BaselinePartsTypeName, System.StringComparison.Ordinal);
     
     public void ApplyConfiguredType(ZenbeVo.Desktop.Models.PartsType type)
@@ -100,7 +100,7 @@ public partial class LineItemModel : ObservableObject
     /// <summary>
     /// A zero or negative price after discount is flagged only for lines that will be ordered.
     /// </summary>
-    public bool IsAmtAfterDiscCritical => Action == ProcessType.To_Order && AmtAfterDisc <= 0;
+    public bool IsAmtAfterDiscCritical => Action == ProcessType.Include && AmtAfterDisc <= 0;
     /// <summary>
     /// Before anything is ordered this is just Qty. After that it is the baseline minus what is
     /// already ordered, never below zero. The baseline is OriginalQty, or Qty when OriginalQty is

@@ -67,7 +67,7 @@ public partial class LineItemModel : ObservableObject
     public string DisplayDescription => IsSupplement ? $"[{LineInd}] {Description}" : Description;
     public bool HasOrderedQuantity => OrderedQuantity > 0;
     /// <summary>
-    /// Quantity can be edited only when the line is To_Order and part of it has already been
+    /// Quantity can be edited only when the line is Include and part of it has already been
     /// ordered. In every other state it is read-only.
     /// </summary>
     public bool IsQuantityReadOnly => Action != ProcessType.Include || !HasOrderedQuantity;

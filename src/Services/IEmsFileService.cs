@@ -14,6 +14,9 @@ public interface IEmsFileService
     Task<Estimation?> LoadEstimateFileAsync(
         EmsSource source, string envPath, CancellationToken cancellationToken = default);
 
+    Task<List<Estimation>> LoadTaskEstimationsAsync(
+        EmsSource source, int maxFileId, DateTime cutoff, CancellationToken cancellationToken = default);
+
     Task<ScheduledEstimatePayload?> BuildScheduledPayloadAsync(
         Estimation estimation, CancellationToken cancellationToken = default);
 }

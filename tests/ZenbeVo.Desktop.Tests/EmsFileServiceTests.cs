@@ -1,4 +1,3 @@
-using System.Text;
 using ZenbeVo.Desktop.Models;
 using ZenbeVo.Desktop.Services;
 using Xunit;
@@ -29,9 +28,9 @@ public sealed class EmsFileServiceTests : IDisposable
     [Fact]
     public async Task LoadEstimations_BuildsEachEstimateFromItsFiles_AndSkipsAZeroByteEnv()
     {
-        WriteDbf(Path.Combine(_export, "e001.env"), ["ESTFILE_ID", "RO_ID"], ["EST1", "RO5"]);
-        WriteDbf(Path.Combine(_export, "E001.VEH"), ["V_MODEL_YR", "V_MAKEDESC", "V_MODEL", "V_VIN"], ["2020", "HONDA", "CIVIC", "VIN1"]);
-        WriteDbf(Path.Combine(_export, "E001.AD1"), ["OWNR_FN", "OWNR_LN", "CLM_NO", "INS_CO_NM"], ["ANN", "LEE", "C-1", "ACME"]);
+        EmsTestFiles.WriteDbf(Path.Combine(_export, "e001.env"), ["ESTFILE_ID", "RO_ID"], ["EST1", "RO5"]);
+        EmsTestFiles.WriteDbf(Path.Combine(_export, "E001.VEH"), ["V_MODEL_YR", "V_MAKEDESC", "V_MODEL", "V_VIN"], ["2020", "HONDA", "CIVIC", "VIN1"]);
+        EmsTestFiles.WriteDbf(Path.Combine(_export, "E001.AD1"), ["OWNR_FN", "OWNR_LN", "CLM_NO", "INS_CO_NM"], ["ANN", "LEE", "C-1", "ACME"]);
         File.WriteAllBytes(Path.Combine(_export, "E002.ENV"), []);
 
         var estimate = Assert.Single(await _service.LoadEstimationsAsync(0));
@@ -50,7 +49,7 @@ public sealed class EmsFileServiceTests : IDisposable
         for (var index = 1; index <= 52; index++)
         {
             var path = Path.Combine(_export, $"E{index:000}.ENV");
-            WriteDbf(path, ["ESTFILE_ID"], [$"EST{index}"]);
+            EmsTestFiles.WriteDbf(path, ["ESTFILE_ID"], [$"EST{index}"]);
             File.SetLastWriteTime(path, index == 1 ? now.AddDays(-5) : now.AddMinutes(index - 100));
         }
 
@@ -64,8 +63,8 @@ public sealed class EmsFileServiceTests : IDisposable
     {
         var env = Path.Combine(_export, "E001.ENV");
         var veh = Path.Combine(_export, "E001.VEH");
-        WriteDbf(env, ["ESTFILE_ID"], ["EST1"]);
-        WriteDbf(veh, ["V_MODEL"], ["CIVIC"]);
+        EmsTestFiles.WriteDbf(env, ["ESTFILE_ID"], ["EST1"]);
+        EmsTestFiles.WriteDbf(veh, ["V_MODEL"], ["CIVIC"]);
         SetTimes(DateTime.Now.AddHours(-1), env, veh);
 
         var first = Assert.Single(await _service.LoadEstimationsAsync(0));
@@ -73,7 +72,7 @@ public sealed class EmsFileServiceTests : IDisposable
         first.NewRoId = "NEW-RO";
         Assert.Same(first, Assert.Single(await _service.LoadEstimationsAsync(0)));
 
-        WriteDbf(veh, ["V_MODEL"], ["ACCORD"]);
+        EmsTestFiles.WriteDbf(veh, ["V_MODEL"], ["ACCORD"]);
         SetTimes(DateTime.Now.AddMinutes(-30), veh);
         var reparsed = Assert.Single(await _service.LoadEstimationsAsync(0));
         Assert.NotSame(first, reparsed);
@@ -90,9 +89,9 @@ public sealed class EmsFileServiceTests : IDisposable
     public async Task LoadLineItems_ReadsTheLinRows_ShopAndIds_FromTheExportOrTraderFolder(bool adjusted)
     {
         var folder = adjusted ? _trader : _export;
-        WriteDbf(Path.Combine(folder, "E001.ENV"), ["ESTFILE_ID", "UNQFILE_ID", "RO_ID"], ["EST1", "U1", "RO5"]);
-        WriteDbf(Path.Combine(folder, "E001.AD2"), ["RF_CO_NM", "RF_ADDR1"], ["BODY SHOP", "1 MAIN"]);
-        WriteDbf(Path.Combine(folder, "E001.LIN"), LinFields,
+        EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.ENV"), ["ESTFILE_ID", "UNQFILE_ID", "RO_ID"], ["EST1", "U1", "RO5"]);
+        EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.AD2"), ["RF_CO_NM", "RF_ADDR1"], ["BODY SHOP", "1 MAIN"]);
+        EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.LIN"), LinFields,
             ["1", "", "FRONT BUMPER", "PAN", "N", "52119-1", "", "250.5", "1"],
             ["2", "S01", "WINDSHIELD", "PAG", "Y", "GL-2", "ALT-2", "400", "2"],
             ["1", "", "DUPLICATE", "PAN", "N", "X", "", "1", "1"]);
@@ -111,7 +110,7 @@ public sealed class EmsFileServiceTests : IDisposable
     [Fact]
     public async Task LoadLineItems_StopsAtTheFirstBadRow()
     {
-        WriteDbf(Path.Combine(_export, "E001.LIN"), LinFields,
+        EmsTestFiles.WriteDbf(Path.Combine(_export, "E001.LIN"), LinFields,
             ["1", "", "BUMPER", "PAN", "N", "P1", "", "10", "1"],
             ["2", "", "GRILLE", "PAN", "N", "P2", "", "N/A", "1"],
             ["3", "", "HOOD", "PAN", "N", "P3", "", "30", "1"]);
@@ -136,37 +135,5 @@ public sealed class EmsFileServiceTests : IDisposable
     private static void SetTimes(DateTime time, params string[] paths)
     {
         foreach (var path in paths) File.SetLastWriteTime(path, time);
-    }
-
-    /// <summary>Writes a dBASE file of character fields, 40 wide, as the EMS exporters do.</summary>
-    private static void WriteDbf(string path, string[] fields, params string[][] rows)
-    {
-        const int width = 40;
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream);
-        writer.Write((byte)0x03);
-        writer.Write(new byte[3]);
-        writer.Write((uint)rows.Length);
-        writer.Write((ushort)(32 + 32 * fields.Length + 1));
-        writer.Write((ushort)(1 + width * fields.Length));
-        writer.Write(new byte[20]);
-        foreach (var field in fields)
-        {
-            var name = new byte[11];
-            Encoding.ASCII.GetBytes(field).CopyTo(name, 0);
-            writer.Write(name);
-            writer.Write((byte)'C');
-            writer.Write(new byte[4]);
-            writer.Write((byte)width);
-            writer.Write(new byte[15]);
-        }
-        writer.Write((byte)0x0D);
-        foreach (var row in rows)
-        {
-            writer.Write((byte)' ');
-            foreach (var value in row) writer.Write(Encoding.Latin1.GetBytes(value.PadRight(width)));
-        }
-        writer.Flush();
-        File.WriteAllBytes(path, stream.ToArray());
     }
 }

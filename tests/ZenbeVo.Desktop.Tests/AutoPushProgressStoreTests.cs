@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using ZenbeVo.Desktop.Services;
 using Xunit;
@@ -8,7 +7,7 @@ namespace ZenbeVo.Desktop.Tests;
 public sealed class AutoPushProgressStoreTests
 {
     private const string CheckpointKey = "AUTO_PUSH_LAST_ESTIMATE_FILE_TIME";
-    private readonly MemoryPreferences _preferences = new();
+    private readonly TestPreferences _preferences = new();
 
     [Fact]
     public void Complete_SavesTheCheckpoint_WhichNeverMovesBack_AndClearResetsIt()
@@ -64,35 +63,5 @@ public sealed class AutoPushProgressStoreTests
         var saved = long.Parse(_preferences.Values["LAST_UPLOADED_AT"], CultureInfo.InvariantCulture);
         if (keepsPrevious) Assert.Equal(previous, saved);
         else Assert.InRange(saved, before, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-    }
-
-    /// <summary>Preferences held in memory; the registry ones need Windows.</summary>
-    private sealed class MemoryPreferences : IPreferencesService
-    {
-        public Dictionary<string, string> Values { get; } = [];
-
-        public bool FailWrites { get; set; }
-
-        public void ConfigureScope(bool useLocalMachine) => throw new NotSupportedException();
-
-        [return: NotNullIfNotNull(nameof(defaultValue))]
-        public string? GetString(string key, string? defaultValue) => Values.GetValueOrDefault(key, defaultValue!);
-
-        public bool GetBoolean(string key, bool defaultValue) => throw new NotSupportedException();
-
-        public int GetInt(string key, int defaultValue) => throw new NotSupportedException();
-
-        public void SetString(string key, string value) => throw new NotSupportedException();
-
-        public void SetBoolean(string key, bool value) => throw new NotSupportedException();
-
-        public void SetInt(string key, int value) => throw new NotSupportedException();
-
-        public bool TrySetStrings(IReadOnlyDictionary<string, string> values)
-        {
-            if (FailWrites) return false;
-            foreach (var pair in values) Values[pair.Key] = pair.Value;
-            return true;
-        }
     }
 }

@@ -7,6 +7,9 @@ internal sealed class TestPreferences : IPreferencesService
 {
     public Dictionary<string, string> Values { get; } = [];
 
+    /// <summary>When set, TrySetStrings fails and writes nothing.</summary>
+    public bool FailWrites { get; set; }
+
     public void ConfigureScope(bool useLocalMachine) { }
 
     public string? GetString(string key, string? defaultValue) => Values.GetValueOrDefault(key, defaultValue!);
@@ -23,6 +26,7 @@ internal sealed class TestPreferences : IPreferencesService
 
     public bool TrySetStrings(IReadOnlyDictionary<string, string> values)
     {
+        if (FailWrites) return false;
         foreach (var (key, value) in values) Values[key] = value;
         return true;
     }

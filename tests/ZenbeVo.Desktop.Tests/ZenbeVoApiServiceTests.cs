@@ -31,6 +31,20 @@ public class ZenbeVoApiServiceTests
     }
 
     [Fact]
+    public async Task RegistrationCompaniesAreAskedByGroupAloneAndNamelessOnesShowTheirOid()
+    {
+        var api = Api(request =>
+        {
+            Assert.Equal("http://zv.test/api/get-registration-clients?clientGroupId=7", request.RequestUri!.AbsoluteUri);
+            return Task.FromResult(Json("""[{"oid":"A-1","name":"Shop A"},{"oid":"B-2","name":""}]"""));
+        });
+
+        var clients = await api.GetRegistrationClientsAsync("7");
+
+        Assert.Equal(["Shop A", "B-2"], clients.Select(client => client.DisplayName));
+    }
+
+    [Fact]
     public async Task UnreachableServerGivesStatusMinus99WithTheErrorText()
     {
         var api = Api(_ => throw new HttpRequestException("No route to host"));

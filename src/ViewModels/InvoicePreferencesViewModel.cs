@@ -320,6 +320,7 @@ public partial class InvoicePreferencesViewModel : ObservableObject
             if (!Suppliers.Contains(_currentSupplier))
             {
                 Suppliers.Add(_currentSupplier);
+                _globalState.CompanyInvoicePreference?.Suppliers?.Add(_currentSupplier);
             }
 
             // If this is set as default, unset other suppliers
@@ -389,6 +390,7 @@ public partial class InvoicePreferencesViewModel : ObservableObject
             // The list is only updated after the server confirms the delete. Afterwards the first
             // supplier is selected, or "New Supplier..." when none remain.
             Suppliers.Remove(_currentSupplier);
+            _globalState.CompanyInvoicePreference?.Suppliers?.Remove(_currentSupplier);
             ReloadSupplierDropdown();
             
             if (Suppliers.Count > 0)

@@ -170,7 +170,7 @@ public class ZenbeVoApiServiceTests
     private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
 
-    private static byte[] EmsZip(string stem)
+    internal static byte[] EmsZip(string stem)
     {
         using var stream = new MemoryStream();
         using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))

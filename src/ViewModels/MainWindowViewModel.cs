@@ -235,15 +235,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             }
             // With no status reported yet, this shows the Waiting text.
             var status = _pushActivity?.AutoStatus ?? new AutoPushStatus(AutoPushStage.Waiting, "", null);
-            string phase = status.Stage switch
-            {
-                AutoPushStage.Detected => Loc.Format("ms_stealth_detected", "Detected: {0}", status.FileName),
-                AutoPushStage.Processing => Loc.Format("ms_stealth_processing", "Processing: {0}", status.FileName),
-                AutoPushStage.Pushed => Loc.Format("ms_stealth_pushed", "Push finished: {0}", status.FileName),
-                AutoPushStage.Skipped => Loc.Format("ms_stealth_skipped", "Skipped: {0}", status.FileName),
-                AutoPushStage.Retrying => Loc.Format("ms_stealth_retrying", "Waiting to retry: {0}", status.FileName),
-                _ => Loc.Get("ms_stealth_waiting", "Waiting for estimates"),
-            };
+            string phase = status.StageText();
             var text = phase;
             // Only skipped files carry a reason. For example, "Skipped: a.ems: duplicate".
             if (status.Stage == AutoPushStage.Skipped && !string.IsNullOrWhiteSpace(status.Detail))

@@ -134,15 +134,7 @@ public sealed class SystemTrayIcon : IDisposable
         }
         else if (status is not null)
         {
-            line = status.Stage switch
-            {
-                AutoPushStage.Detected => Loc.Format("ms_stealth_detected", "Detected: {0}", status.FileName),
-                AutoPushStage.Processing => Loc.Format("ms_stealth_processing", "Processing: {0}", status.FileName),
-                AutoPushStage.Pushed => Loc.Format("ms_stealth_pushed", "Push finished: {0}", status.FileName),
-                AutoPushStage.Skipped => Loc.Format("ms_stealth_skipped", "Skipped: {0}", status.FileName),
-                AutoPushStage.Retrying => Loc.Format("ms_stealth_retrying", "Waiting to retry: {0}", status.FileName),
-                _ => Loc.Get("ms_stealth_waiting", "Waiting for estimates"),
-            };
+            line = status.StageText();
         }
 
         var text = Loc.Get("tt_title", "ZenbeVo");

@@ -26,9 +26,10 @@ public class EmsFileService : IEmsFileService
     /// <summary>
     /// Loads the current estimate list from every configured source. A source that fails partway
     /// keeps its last cached estimates in the result, so one unreachable shop never empties the
-    /// list.
+    /// list. Files older than sourceDays are deleted from each export folder first, and adjusted
+    /// files older than traderDays from each trader folder; 0 deletes nothing.
     /// </summary>
-    public Task<List<Estimation>> LoadEstimationsAsync(int sourceDays)
+    public Task<List<Estimation>> LoadEstimationsAsync(int sourceDays, int traderDays)
     {
         return Task.Run(() =>
         {
@@ -38,6 +39,7 @@ public class EmsFileService : IEmsFileService
 
             foreach (var source in sources)
             {
+                EmsEstimateCleanup.DeleteOldEstimateFiles(source.TraderPath ?? string.Empty, traderDays);
                 // A missing or blank folder is skipped before its path reaches activeSourcePaths.
                 // The pruning step at the end therefore drops that source's cache too.
                 if (string.IsNullOrWhiteSpace(source.ExportPath) || !Directory.Exists(source.ExportPath))

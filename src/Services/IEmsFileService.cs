@@ -7,7 +7,7 @@ namespace ZenbeVo.Desktop.Services;
 /// </summary>
 public interface IEmsFileService
 {
-    Task<List<Estimation>> LoadEstimationsAsync(int sourceDays);
+    Task<List<Estimation>> LoadEstimationsAsync(int sourceDays, int traderDays);
 
     Task<AdjustmentLoadResult> LoadLineItemsAsync(Estimation estimation);
 

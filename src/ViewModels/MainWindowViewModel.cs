@@ -854,9 +854,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
                 await OnUiAsync(() => IsLoading = true);
             }
 
-            // AUTO_RS defaults to 1 when not saved.
+            // AUTO_RS and AUTO_RT default to 1 when not saved.
             int autoRs = _preferencesService.GetInt("AUTO_RS", 1);
-            var items = await _emsFileService.LoadEstimationsAsync(autoRs);
+            int autoRt = _preferencesService.GetInt("AUTO_RT", 1);
+            var items = await _emsFileService.LoadEstimationsAsync(autoRs, autoRt);
 
             await OnUiAsync(() =>
             {

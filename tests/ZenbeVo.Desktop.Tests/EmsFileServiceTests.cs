@@ -33,7 +33,7 @@ public sealed class EmsFileServiceTests : IDisposable
         EmsTestFiles.WriteDbf(Path.Combine(_export, "E001.AD1"), ["OWNR_FN", "OWNR_LN", "CLM_NO", "INS_CO_NM"], ["ANN", "LEE", "C-1", "ACME"]);
         File.WriteAllBytes(Path.Combine(_export, "E002.ENV"), []);
 
-        var estimate = Assert.Single(await _service.LoadEstimationsAsync(0));
+        var estimate = Assert.Single(await _service.LoadEstimationsAsync(0, 0));
 
         Assert.Equal(("E001.ENV", "EST1", "RO5", "Shop"), (estimate.FileName, estimate.FileId, estimate.RoId, estimate.Source));
         Assert.Equal(("2020", "HONDA", "CIVIC", "VIN1"), (estimate.Year, estimate.Make, estimate.Model, estimate.Vin));
@@ -53,7 +53,7 @@ public sealed class EmsFileServiceTests : IDisposable
             File.SetLastWriteTime(path, index == 1 ? now.AddDays(-5) : now.AddMinutes(index - 100));
         }
 
-        var names = (await _service.LoadEstimationsAsync(0)).Select(estimate => estimate.FileName).ToList();
+        var names = (await _service.LoadEstimationsAsync(0, 0)).Select(estimate => estimate.FileName).ToList();
 
         Assert.Equal(Enumerable.Range(3, 50).Reverse().Select(index => $"E{index:000}.ENV"), names);
     }
@@ -67,20 +67,34 @@ public sealed class EmsFileServiceTests : IDisposable
         EmsTestFiles.WriteDbf(veh, ["V_MODEL"], ["CIVIC"]);
         SetTimes(DateTime.Now.AddHours(-1), env, veh);
 
-        var first = Assert.Single(await _service.LoadEstimationsAsync(0));
+        var first = Assert.Single(await _service.LoadEstimationsAsync(0, 0));
         first.IsAdjusted = true;
         first.NewRoId = "NEW-RO";
-        Assert.Same(first, Assert.Single(await _service.LoadEstimationsAsync(0)));
+        Assert.Same(first, Assert.Single(await _service.LoadEstimationsAsync(0, 0)));
 
         EmsTestFiles.WriteDbf(veh, ["V_MODEL"], ["ACCORD"]);
         SetTimes(DateTime.Now.AddMinutes(-30), veh);
-        var reparsed = Assert.Single(await _service.LoadEstimationsAsync(0));
+        var reparsed = Assert.Single(await _service.LoadEstimationsAsync(0, 0));
         Assert.NotSame(first, reparsed);
         Assert.Equal(("ACCORD", true, "NEW-RO"), (reparsed.Model, reparsed.IsAdjusted, reparsed.NewRoId));
 
         File.WriteAllBytes(env, []);
         SetTimes(DateTime.Now.AddMinutes(-10), env);
-        Assert.Same(reparsed, Assert.Single(await _service.LoadEstimationsAsync(0)));
+        Assert.Same(reparsed, Assert.Single(await _service.LoadEstimationsAsync(0, 0)));
+    }
+
+    [Fact]
+    public async Task LoadEstimations_DeletesAdjustedFilesOlderThanTheTraderDays_AndNoneAtZero()
+    {
+        EmsTestFiles.WriteEstimate(_trader, "OLD1", writeTimeUtc: DateTime.UtcNow.AddDays(-3));
+        EmsTestFiles.WriteEstimate(_trader, "NEW1");
+
+        await _service.LoadEstimationsAsync(0, 0);
+        Assert.Equal(10, Directory.GetFiles(_trader).Length);
+
+        await _service.LoadEstimationsAsync(0, 2);
+        Assert.Equal(["NEW1.AD1", "NEW1.AD2", "NEW1.ENV", "NEW1.LIN", "NEW1.VEH"],
+            Directory.GetFiles(_trader).Select(Path.GetFileName).Order());
     }
 
     [Theory]

@@ -170,12 +170,14 @@ public sealed class AutoPushEstimateProcessor : IAutoPushEstimateProcessor
             return Skip(string.IsNullOrWhiteSpace(applied?.ErrorMessage) ? Loc.Get("ms_apply_failed", "Could not apply prices.") : applied.ErrorMessage);
         var merged = AdjustmentApplyMapper.Merge(items, applied);
 
-        // Push, as PushAsync; a zero price goes on, as the window's question does with no user.
+        // Push, as PushAsync: no targets given, so every configured trader folder gets the files,
+        // as ResolveManualTraderTargets leaves it; a zero price goes on, as the window's question
+        // does with no user.
         var negativePart = merged.FirstOrDefault(item => item.Action == ProcessType.Include && item.AmtAfterDisc < 0);
         if (negativePart is not null)
             return Skip(Loc.Format("ms_negative_adjusted", "Cannot push a negative adjusted amount for line #{0}.", negativePart.LineNum));
         var pushed = await _pushService.PushAsync(
-            estimation, [.. merged], roId, estimateId, [source.TraderPath ?? string.Empty], token, group.Directory, fingerprint);
+            estimation, [.. merged], roId, estimateId, null, token, group.Directory, fingerprint);
         if (!pushed.Success) throw new IOException(pushed.ErrorMessage);
 
         try

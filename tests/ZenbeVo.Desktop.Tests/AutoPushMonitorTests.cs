@@ -46,6 +46,9 @@ public sealed class AutoPushMonitorTests : IAsyncDisposable
     [Fact]
     public async Task AnEstimateThatLandsInTheExportFolderIsAdjustedPushedAndListed()
     {
+        var traderB = Directory.CreateDirectory(Path.Combine(_root, "traderB")).FullName;
+        _state.EmsSources.Add(new EmsSource
+            { Name = "Shop B", ExportPath = Directory.CreateDirectory(Path.Combine(_root, "exportB")).FullName, TraderPath = traderB });
         _preferences.Values["AUTO_PUSH_NOTIFICATION_EMAILS"] = "a@shop.test; b@shop.test";
         var server = new TestServer((route, body) => route switch
         {
@@ -56,15 +59,18 @@ public sealed class AutoPushMonitorTests : IAsyncDisposable
         await StartAsync(server);
 
         EmsTestFiles.WriteEstimate(_export, "E001");
-        await EmsTestFiles.WaitUntilAsync(() => _activity.Latest.Count == 1, "the estimate is pushed");
+        await EmsTestFiles.WaitUntilAsync(() => server.Requests.Any(request => request.Route == "audit"), "the push is audited");
 
         var pushed = _activity.Latest.Single();
         Assert.Equal(("E001.ENV", "ANN LEE", "2020 HONDA CIVIC", "VIN-E001", "CLM-E001", "RO-E001"),
             (pushed.FileName, pushed.Owner, pushed.Vehicle, pushed.Vin, pushed.ClaimNum, pushed.RoId));
-        Assert.Equal(new[] { "E001.AD1", "E001.AD2", "E001.ENV", "E001.LIN", "E001.VEH" },
-            Directory.GetFiles(_trader).Select(Path.GetFileName).Order());
-        var line = Assert.Single(DbfReader.ReadAllRecords(Path.Combine(_trader, "E001.LIN")));
-        Assert.Equal("212.5", line["ACT_PRICE"]);
+        foreach (var trader in new[] { _trader, traderB })
+        {
+            Assert.Equal(new[] { "E001.AD1", "E001.AD2", "E001.ENV", "E001.LIN", "E001.VEH" },
+                Directory.GetFiles(trader).Select(Path.GetFileName).Order());
+            var line = Assert.Single(DbfReader.ReadAllRecords(Path.Combine(trader, "E001.LIN")));
+            Assert.Equal("212.5", line["ACT_PRICE"]);
+        }
         Assert.Equal(["save-ad2-audit", "collect-parts", "full-upload", "apply-adjustment", "audit"],
             server.Requests.Select(request => request.Route));
         Assert.Contains("\"notificationEmails\":[\"a@shop.test\",\"b@shop.test\"]",

@@ -39,7 +39,6 @@ public class EmsFileService : IEmsFileService
 
             foreach (var source in sources)
             {
-                EmsEstimateCleanup.DeleteOldEstimateFiles(source.TraderPath ?? string.Empty, traderDays);
                 // A missing or blank folder is skipped before its path reaches activeSourcePaths.
                 // The pruning step at the end therefore drops that source's cache too.
                 if (string.IsNullOrWhiteSpace(source.ExportPath) || !Directory.Exists(source.ExportPath))
@@ -60,6 +59,7 @@ public class EmsFileService : IEmsFileService
                     {
                         EmsEstimateCleanup.DeleteOldEstimateFiles(source.ExportPath, sourceDays);
                     }
+                    EmsEstimateCleanup.DeleteOldEstimateFiles(source.TraderPath ?? string.Empty, traderDays);
 
                     var directory = new DirectoryInfo(source.ExportPath);
                     // Zero-byte ENV files are kept so that an estimate whose ENV is being

@@ -39,7 +39,7 @@ internal static class EmsEstimateCleanup
             return EmsCleanupResult.Empty;
         }
 
-        // Age is judged only by the .ENV file; every file sharing its prefix is deleted with it,
+        // Age is judged only by the .ENV file; every file of its estimate is deleted with it,
         // whatever its own age.
         var envFiles=files.Where(file=>file.Extension.Equals(".ENV",StringComparison.OrdinalIgnoreCase))
             .ToArray();
@@ -51,8 +51,7 @@ internal static class EmsEstimateCleanup
         foreach(var envFile in envFiles.Where(file=>file.LastWriteTimeUtc<cutoffUtc))
         {
             var prefix=GetEstimatePrefix(envFile.Name);
-            foreach(var matching in files.Where(file=>file.Name
-                .ToUpperInvariant().StartsWith(prefix,StringComparison.Ordinal)))
+            foreach(var matching in files.Where(file=>IsEstimateFile(file.Name,prefix)))
             {
                 try
                 {
@@ -74,5 +73,27 @@ internal static class EmsEstimateCleanup
         var name=fileName.ToUpperInvariant();
         // Drops a four-character extension, for example "ABC123.ENV" becomes "ABC123".
         return name[..^4];
+    }
+
+    /// <summary>
+    /// A file is part of an estimate when its base name is the estimate's, or is the estimate's
+    /// followed by the EMS letter of its kind: A for AD1, B for AD2, V for VEH, and any of the
+    /// three for a DBT memo. So "EST1" takes "EST1A.AD1" but not "EST10.LIN" or "EST1A.ENV".
+    /// </summary>
+    internal static bool IsEstimateFile(string fileName, string prefix)
+    {
+        var name = Path.GetFileNameWithoutExtension(fileName);
+        var letters = Path.GetExtension(fileName).ToUpperInvariant() switch
+        {
+            ".AD1" => "A",
+            ".AD2" => "B",
+            ".VEH" => "V",
+            ".DBT" => "ABV",
+            _ => string.Empty
+        };
+        return name.Equals(prefix, StringComparison.OrdinalIgnoreCase)
+            || (name.Length == prefix.Length + 1
+                && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+                && letters.Contains(char.ToUpperInvariant(name[^1])));
     }
 }

@@ -90,11 +90,11 @@ namespace ZenbeVo.Desktop.Services
 
             var prefix = Path.GetFileNameWithoutExtension(estimation.FileName);
             var directory = new DirectoryInfo(exportPath);
-            // Every top-level file whose base name starts with the estimate's base name is sent,
-            // so "EST1" also picks up "EST1A.ENV" and "EST10.LIN". Names of four characters or
-            // fewer are skipped.
+            // Every top-level file of the estimate is sent, so "EST1" picks up "EST1A.AD1" but not
+            // another estimate's "EST1A.ENV" or "EST10.LIN". Names of four characters or fewer
+            // are skipped.
             var files = directory.GetFiles("*", SearchOption.TopDirectoryOnly)
-                .Where(file => file.Name.Length > 4 && Path.GetFileNameWithoutExtension(file.Name).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Where(file => file.Name.Length > 4 && EmsEstimateCleanup.IsEstimateFile(file.Name, prefix))
                 .ToArray();
             if (files.Length == 0)
             {

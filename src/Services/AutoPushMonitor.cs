@@ -601,8 +601,8 @@ public sealed class AutoPushMonitor : IAutoPushMonitor, IAsyncDisposable
             && Path.GetFileNameWithoutExtension(file).Equals(prefix, StringComparison.OrdinalIgnoreCase));
         if (lin is null) return null;
 
-        // ENV must match the prefix exactly. VEH and AD files may carry a suffix after the prefix,
-        // and an exact match is preferred when both exist.
+        // ENV must match the prefix exactly. VEH and AD files may carry their EMS letter after the
+        // prefix, and an exact match is preferred when both exist.
         return new AutoPushFileGroup(directory, prefix, lin, Find(".env", exactOnly: true),
             Find(".veh"), Find(".ad1"), Find(".ad2"));
 
@@ -610,7 +610,7 @@ public sealed class AutoPushMonitor : IAutoPushMonitor, IAsyncDisposable
             files.Where(file => Path.GetExtension(file).Equals(extension, StringComparison.OrdinalIgnoreCase)
                 && (exactOnly
                     ? Path.GetFileNameWithoutExtension(file).Equals(prefix, StringComparison.OrdinalIgnoreCase)
-                    : Path.GetFileNameWithoutExtension(file).StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
+                    : EmsEstimateCleanup.IsEstimateFile(file, prefix)))
                     // Prefer the exact-prefix sibling over suffixed ones.
                     .OrderByDescending(file => Path.GetFileNameWithoutExtension(file)
                         .Equals(prefix, StringComparison.OrdinalIgnoreCase))

@@ -104,10 +104,10 @@ public class EmsFileService : IEmsFileService
                     foreach (var primaryFile in primaryFiles)
                     {
                         var prefix = GetEstimatePrefix(primaryFile);
-                        // Group membership is by upper-cased name prefix, and the group includes
-                        // the ENV file itself.
+                        // Group membership is by the estimate's files, and the group includes the
+                        // ENV file itself.
                         var groupFiles = allFiles
-                            .Where(f => f.Name.ToUpperInvariant().StartsWith(prefix))
+                            .Where(f => EmsEstimateCleanup.IsEstimateFile(f.Name, prefix))
                             .ToList();
                         // The newest write time across all component files is the cache version.
                         // For example, ENV written at 10:00 and VEH at 10:05 give the 10:05 ticks,
@@ -493,7 +493,7 @@ public class EmsFileService : IEmsFileService
         var fileName = string.Empty;
         var error = string.Empty;
         foreach (var file in files.Where(candidate =>
-            candidate.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+            EmsEstimateCleanup.IsEstimateFile(candidate.Name, prefix)
             && candidate.Extension.Equals(".AD2", StringComparison.OrdinalIgnoreCase)))
         {
             fileName = file.FullName;
@@ -651,7 +651,7 @@ public class EmsFileService : IEmsFileService
                 cancellationToken.ThrowIfCancellationRequested();
                 var prefix = GetEstimatePrefix(primary);
                 var group = allFiles
-                    .Where(file => file.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    .Where(file => EmsEstimateCleanup.IsEstimateFile(file.Name, prefix))
                     .ToList();
                 var estimation = ProcessSingleEstimate(primary, group, source.Name);
                 if (estimation != null)
@@ -691,8 +691,7 @@ public class EmsFileService : IEmsFileService
 
             var prefix = GetEstimatePrefix(file);
             var group = new DirectoryInfo(sourcePath).GetFiles()
-                .Where(candidate => candidate.Name.StartsWith(
-                    prefix, StringComparison.OrdinalIgnoreCase))
+                .Where(candidate => EmsEstimateCleanup.IsEstimateFile(candidate.Name, prefix))
                 .ToList();
             // Blank estimate IDs are allowed, as in the main loader.
             return ProcessSingleEstimate(file, group, source.Name, true);
@@ -745,12 +744,12 @@ public class EmsFileService : IEmsFileService
         // Extra file scan for enriching line/ad2: read the files actually on disk.
         var prefix = Path.GetFileNameWithoutExtension(estimation.FileName);
         var group = new DirectoryInfo(source.ExportPath).GetFiles("*.*", SearchOption.TopDirectoryOnly)
-            .Where(file => file.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            .Where(file => EmsEstimateCleanup.IsEstimateFile(file.Name, prefix))
             .ToList();
         var line = group.FirstOrDefault(file =>
             Path.GetFileNameWithoutExtension(file.Name).Equals(prefix, StringComparison.OrdinalIgnoreCase)
             && file.Extension.Equals(".LIN", StringComparison.OrdinalIgnoreCase));
-        // The first AD2 with the shared prefix is used.
+        // The estimate's first AD2 is used.
         var ad2 = group.FirstOrDefault(file => file.Extension.Equals(".AD2", StringComparison.OrdinalIgnoreCase));
         var shopName = string.Empty;
         var shopAddress = string.Empty;

@@ -150,12 +150,12 @@ public sealed class ScheduledPartsProcessor : IScheduledPartsProcessor
         await Task.Delay(pause, token);
     }
 
-    /// <summary>Names, lengths and write times of the files that share the estimate's name.</summary>
+    /// <summary>Names, lengths and write times of the estimate's files.</summary>
     private static string FilesVersion(string cacheKey)
     {
         var prefix = Path.GetFileNameWithoutExtension(cacheKey);
         return string.Join("\n", new DirectoryInfo(Path.GetDirectoryName(cacheKey)!).GetFiles()
-            .Where(file => file.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            .Where(file => EmsEstimateCleanup.IsEstimateFile(file.Name, prefix))
             .OrderBy(file => file.Name, StringComparer.OrdinalIgnoreCase)
             .Select(file => $"{file.Name}|{file.Length}|{file.LastWriteTimeUtc.Ticks}"));
     }

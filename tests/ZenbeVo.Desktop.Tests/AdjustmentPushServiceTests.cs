@@ -35,6 +35,7 @@ public sealed class AdjustmentPushServiceTests : IDisposable
     public async Task PushRewritesTheLinesByAction_TheEnvIds_AndTheAd1Privacy_ThenListsTheEstimate()
     {
         _state.IfRemovePrivacy = true;
+        EmsTestFiles.WriteDbf(Path.Combine(_export, "E0010.LIN"), EmsTestFiles.LinFields, ["1", "", "OTHER", "PAN", "N", "X", "", "5", "1"]);
         var estimation = new Estimation { Source = "Shop", FileName = "E001.ENV", RoId = "OLD-RO" };
         LineItemModel[] items =
         [
@@ -46,6 +47,7 @@ public sealed class AdjustmentPushServiceTests : IDisposable
         var result = await _service.PushAsync(estimation, items, "RO9", "EST9");
 
         Assert.True(result.Success, result.ErrorMessage);
+        Assert.False(File.Exists(Path.Combine(_trader, "E0010.LIN")));
         Assert.Equal(
             [("PAA", "BUMPER ALT", "A-1", "P-1", "199.5", "2"), ("PAE", "GRILLE", "P-2", "", "80", "1"), ("PAN", "HOOD", "P-3", "", "400", "1")],
             DbfReader.ReadAllRecords(Path.Combine(_trader, "E001.LIN")).Select(line =>

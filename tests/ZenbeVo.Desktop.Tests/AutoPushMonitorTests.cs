@@ -140,6 +140,16 @@ public sealed class AutoPushMonitorTests : IAsyncDisposable
         Assert.Equal(audited.LastIndexOf("A001.ENV") + 1, audited.IndexOf("B001.ENV"));
     }
 
+    [Fact]
+    public void AGroupTakesItsOwnLetteredFilesButNoneOfAnotherEstimateWhoseNameItStarts()
+    {
+        var group = AutoPushMonitor.FindGroup(Path.Combine(_export, "E001"),
+            ["E001.ENV", "E001.LIN", "E001A.AD1", "E0010.ENV", "E0010.LIN", "E0010.VEH", "E0010B.AD2"]);
+
+        Assert.Equal(("E001.ENV", null, "E001A.AD1", null),
+            (group!.EnvFile, group.VehFile, group.Ad1File, group.Ad2File));
+    }
+
     private async Task StartAsync(TestServer server, IAutoPushProgressStore? progress = null)
     {
         var api = server.Api();

@@ -88,12 +88,13 @@ public sealed class EmsFileServiceTests : IDisposable
     {
         EmsTestFiles.WriteEstimate(_trader, "OLD1", writeTimeUtc: DateTime.UtcNow.AddDays(-3));
         EmsTestFiles.WriteEstimate(_trader, "NEW1");
+        EmsTestFiles.WriteEstimate(_trader, "OLD10");
 
         await _service.LoadEstimationsAsync(0, 0);
-        Assert.Equal(10, Directory.GetFiles(_trader).Length);
+        Assert.Equal(15, Directory.GetFiles(_trader).Length);
 
         await _service.LoadEstimationsAsync(0, 2);
-        Assert.Equal(["NEW1.AD1", "NEW1.AD2", "NEW1.ENV", "NEW1.LIN", "NEW1.VEH"],
+        Assert.Equal(["NEW1.AD1", "NEW1.AD2", "NEW1.ENV", "NEW1.LIN", "NEW1.VEH", "OLD10.AD1", "OLD10.AD2", "OLD10.ENV", "OLD10.LIN", "OLD10.VEH"],
             Directory.GetFiles(_trader).Select(Path.GetFileName).Order());
     }
 

@@ -39,9 +39,10 @@ public class EmsFileService : IEmsFileService
 
             foreach (var source in sources)
             {
-                // A missing or blank folder is skipped before its path reaches activeSourcePaths.
-                // The pruning step at the end therefore drops that source's cache too.
-                if (string.IsNullOrWhiteSpace(source.ExportPath) || !Directory.Exists(source.ExportPath))
+                // A blank folder is skipped before its path reaches activeSourcePaths, so the
+                // pruning step at the end drops that source's cache too. A folder that can't be
+                // reached fails its listing below and keeps its cached estimates.
+                if (string.IsNullOrWhiteSpace(source.ExportPath))
                 {
                     continue;
                 }
@@ -208,8 +209,7 @@ public class EmsFileService : IEmsFileService
                 }
             }
 
-            // Drops caches for sources that were removed, or whose folder did not exist on this
-            // pass.
+            // Drops caches for sources that were removed, or whose folder was blank on this pass.
             lock (_cacheLock)
             {
                 var staleSources = _estimateCacheBySource.Keys
@@ -479,8 +479,8 @@ public class EmsFileService : IEmsFileService
 
     /// <summary>
     /// Fills result.ShopName from the first AD2 record that has a company name or an address, and
-    /// always sets the audit. With several matching AD2 files, the audit shows the last one, and
-    /// the error text is from the last failure.
+    /// always sets the audit. With several AD2 files, the audit shows the one where that record
+    /// was found, or else the last one, and the error text is from the last failure.
     /// </summary>
     private void ReadAd2(
         Estimation estimation,
@@ -515,6 +515,10 @@ public class EmsFileService : IEmsFileService
             catch (Exception ex)
             {
                 error = ex.Message;
+            }
+            if (!string.IsNullOrWhiteSpace(shopName) || !string.IsNullOrWhiteSpace(shopAddress))
+            {
+                break;
             }
         }
 

@@ -81,6 +81,10 @@ public sealed class EmsFileServiceTests : IDisposable
         File.WriteAllBytes(env, []);
         SetTimes(DateTime.Now.AddMinutes(-10), env);
         Assert.Same(reparsed, Assert.Single(await _service.LoadEstimationsAsync(0, 0)));
+
+        // An export folder that can't be reached keeps its cached estimates in the list.
+        Directory.Move(_export, _export + "-offline");
+        Assert.Same(reparsed, Assert.Single(await _service.LoadEstimationsAsync(0, 0)));
     }
 
     [Fact]

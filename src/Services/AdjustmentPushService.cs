@@ -224,11 +224,12 @@ namespace ZenbeVo.Desktop.Services
                             File.Move(destinationPath, Path.Combine(transaction.BackupDirectory, fileName));
                         }
 
-                        File.Move(pendingFile.StagedPath, destinationPath);
-                        File.SetLastWriteTime(destinationPath, DateTime.Now);
-                        // Recorded only after the move succeeds, so rollback never deletes a file
+                        // Recorded once the destination is free or backed up, so rollback restores
+                        // the backup even when the install below fails, and never deletes a file
                         // this push did not install.
                         transaction.InstalledFiles.Add(destinationPath);
+                        File.Move(pendingFile.StagedPath, destinationPath);
+                        File.SetLastWriteTime(destinationPath, DateTime.Now);
                     }
                 }
 
@@ -278,8 +279,9 @@ namespace ZenbeVo.Desktop.Services
             finally
             {
                 // Runs on success and failure alike; after a successful install the backups of
-                // replaced files are deleted here too.
-                foreach (var transaction in transactions)
+                // replaced files are deleted here too. A target whose rollback could not restore
+                // a backup keeps its transaction folder, where that original file now is.
+                foreach (var transaction in transactions.Where(transaction => !transaction.RestoreFailed))
                 {
                     TryDeleteDirectory(transaction.TransactionDirectory);
                 }
@@ -452,7 +454,7 @@ namespace ZenbeVo.Desktop.Services
 
         /// <summary>
         /// Each failure is swallowed so that one stuck file does not stop the others from being
-        /// restored.
+        /// restored; it marks the target, so that its backups are kept.
         /// </summary>
         private static void RollBack(IEnumerable<TargetTransaction> transactions)
         {
@@ -476,6 +478,7 @@ namespace ZenbeVo.Desktop.Services
                     }
                     catch
                     {
+                        transaction.RestoreFailed = true;
                     }
                 }
             }
@@ -501,6 +504,7 @@ namespace ZenbeVo.Desktop.Services
         {
             public List<PendingPushFile> PendingFiles { get; } = [];
             public List<string> InstalledFiles { get; } = [];
+            public bool RestoreFailed { get; set; }
         }
 
         private sealed record PendingPushFile(string SourcePath, string StagedPath, string DestinationPath, PushFileOperation Operation);

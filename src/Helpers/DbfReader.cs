@@ -163,9 +163,9 @@ public static class DbfReader
     public static int ParseIntOrDefault(string rawStr, int defaultValue)
     {
         if (string.IsNullOrWhiteSpace(rawStr)) return defaultValue;
-        // Removes everything except digits and dots, so signs are dropped: "-12.6" becomes 13, and
-        // "1.2.3" fails and gives the default.
-        string cleaned = Regex.Replace(rawStr, @"[^\d\.]", "");
+        // Removes everything except digits, dots and minus signs: "-12.6" becomes -13, and "1.2.3"
+        // fails and gives the default.
+        string cleaned = Regex.Replace(rawStr, @"[^\d\.-]", "");
         if (double.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out double val))
             return (int)Math.Round(val);
         return defaultValue;
@@ -174,7 +174,7 @@ public static class DbfReader
     public static double ParseDoubleOrDefault(string rawStr, double defaultValue)
     {
         if (string.IsNullOrWhiteSpace(rawStr)) return defaultValue;
-        string cleaned = Regex.Replace(rawStr, @"[^\d\.]", "");
+        string cleaned = Regex.Replace(rawStr, @"[^\d\.-]", "");
         if (double.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out double val))
             return val;
         return defaultValue;

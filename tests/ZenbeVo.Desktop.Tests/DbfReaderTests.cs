@@ -83,7 +83,7 @@ public sealed class DbfReaderTests : IDisposable
     }
 
     [Theory]
-    [InlineData("-12.6", 13)]
+    [InlineData("-12.6", -13)]
     [InlineData("1.2.3", 7)]
     [InlineData(" ", 7)]
     public void ParseIntOrDefaultKeepsDigitsAndDots(string raw, int expected)
@@ -93,6 +93,7 @@ public sealed class DbfReaderTests : IDisposable
 
     [Theory]
     [InlineData("$1,234.56", 1234.56)]
+    [InlineData("-$1,234.56", -1234.56)]
     [InlineData("n/a", -1)]
     public void ParseDoubleOrDefaultKeepsDigitsAndDots(string raw, double expected)
     {

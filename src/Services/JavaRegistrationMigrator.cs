@@ -68,7 +68,7 @@ internal static class JavaRegistrationMigrator
                 if (!TryReadJavaRegistration(javaRoot, javaRegPath, out var javaClient, out var javaStation))
                     continue;
 
-                CopyDecodedValues(javaRoot, javaRegPath, csharpRoot, csharpPath);
+                CopyDecodedValues(javaRoot, javaRegPath, csharpRoot, csharpPath, overwrite);
 
                 // An explicit db path is matched to the reg path by index; with none given, it is
                 // derived from the reg path.
@@ -76,7 +76,7 @@ internal static class JavaRegistrationMigrator
                     ? javaDbPaths[index]
                     : ToDbPath(javaRegPath);
                 if (!string.IsNullOrWhiteSpace(javaDbPath))
-                    CopyDecodedValues(javaRoot, javaDbPath, csharpRoot, csharpPath);
+                    CopyDecodedValues(javaRoot, javaDbPath, csharpRoot, csharpPath, false);
 
                 return new JavaRegistrationMigrationResult(true, javaClient, javaStation, javaRegPath);
             }
@@ -118,7 +118,8 @@ internal static class JavaRegistrationMigrator
         RegistryKey sourceRoot,
         string sourcePath,
         RegistryKey targetRoot,
-        string csharpPath)
+        string csharpPath,
+        bool overwrite)
     {
         using var source = sourceRoot.OpenSubKey(sourcePath);
         if (source is null)
@@ -130,9 +131,9 @@ internal static class JavaRegistrationMigrator
             var key = JavaPrefsCodec.Decode(rawName);
             if (!JavaPreferenceMap.TryMap(key, out var mapped))
                 continue;
-            // Values already present in the target are never replaced, even when overwrite is set,
-            // so the reg copy takes priority over the db copy.
-            if (target.GetValue(mapped) is not null)
+            // Values already present in the target are replaced only by the reg copy with
+            // overwrite set, so the reg copy takes priority over the db copy.
+            if (!overwrite && target.GetValue(mapped) is not null)
                 continue;
 
             var raw = source.GetValue(rawName);

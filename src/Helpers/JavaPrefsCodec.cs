@@ -23,7 +23,9 @@ internal static class JavaPrefsCodec
             {
                 encoded.Append("//");
             }
-            else if (character > 127)
+            // A capital U takes the code escape too, since "/u" and four hex digits decode as one
+            // character.
+            else if (character > 127 || character == 'U')
             {
                 encoded.Append("/u");
                 encoded.Append(((int)character).ToString("x4", CultureInfo.InvariantCulture));

@@ -64,7 +64,7 @@ public class Estimation
         else if (value.Date >= GetWeekYearStart(value.Year + 1, culture))
             weekYear++;
 
-        return $"{value.ToString("MM/dd", culture)}/{weekYear:0000} {value.ToString("HH:mm:ss", culture)}";
+        return $"{value.ToString("MM'/'dd", culture)}/{weekYear:0000} {value.ToString("HH':'mm':'ss", culture)}";
     }
 
     /// <summary>

@@ -78,22 +78,25 @@ internal static class EmsEstimateCleanup
     /// <summary>
     /// A file is part of an estimate when its base name is the estimate's, or is the estimate's
     /// followed by the EMS letter of its kind: A for AD1, B for AD2, V for VEH, and any of the
-    /// three for a DBT memo. So "EST1" takes "EST1A.AD1" but not "EST10.LIN" or "EST1A.ENV".
+    /// three for a DBT memo; or when it is a numbered line file such as "EST1-2.LIN". So "EST1"
+    /// takes "EST1A.AD1" but not "EST10.LIN" or "EST1A.ENV".
     /// </summary>
     internal static bool IsEstimateFile(string fileName, string prefix)
     {
         var name = Path.GetFileNameWithoutExtension(fileName);
-        var letters = Path.GetExtension(fileName).ToUpperInvariant() switch
+        if (name.Equals(prefix, StringComparison.OrdinalIgnoreCase))
+            return true;
+        if (!name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            return false;
+        var suffix = name[prefix.Length..].ToUpperInvariant();
+        return Path.GetExtension(fileName).ToUpperInvariant() switch
         {
-            ".AD1" => "A",
-            ".AD2" => "B",
-            ".VEH" => "V",
-            ".DBT" => "ABV",
-            _ => string.Empty
+            ".AD1" => suffix == "A",
+            ".AD2" => suffix == "B",
+            ".VEH" => suffix == "V",
+            ".DBT" => suffix is "A" or "B" or "V",
+            ".LIN" => suffix.Length > 1 && suffix[0] == '-' && suffix[1..].All(char.IsAsciiDigit),
+            _ => false
         };
-        return name.Equals(prefix, StringComparison.OrdinalIgnoreCase)
-            || (name.Length == prefix.Length + 1
-                && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-                && letters.Contains(char.ToUpperInvariant(name[^1])));
     }
 }

@@ -560,8 +560,9 @@ public sealed class AutoPushMonitor : IAutoPushMonitor, IAsyncDisposable
         catch (Exception ex)
         {
             // A completed LIN is durable input. Never consume its timestamp when files are absent,
-            // locked, or transfer fails. A removed LIN means a superseded snapshot, so stop retrying it.
-            if (!Directory.Exists(Path.GetDirectoryName(basePath)) || !File.Exists(basePath + ".LIN"))
+            // locked, or transfer fails, nor while its folder can't be reached. A removed LIN in a
+            // reachable folder means a superseded snapshot, so stop retrying it.
+            if (Directory.Exists(Path.GetDirectoryName(basePath)) && !File.Exists(basePath + ".LIN"))
                 return true;
             _activity?.Block(basePath, basePath + ".ENV", Loc.Get("ms_blocked_export",
                 "Unable to process/export estimate. Check source and destination access; waiting to retry."));

@@ -17,7 +17,8 @@ public partial class LineItemModel : ObservableObject
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(DisplayDescription), nameof(IsDescriptionEdited))] private string _description = string.Empty;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsPartsNumEdited))] private string _partsNum = string.Empty;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsAltPartsNumEdited))] private string _altPartsNum = string.Empty;
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(RowForeground), nameof(HasNonPositiveAmount))] private double _amount;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(RowForeground), nameof(HasNonPositiveAmount), nameof(FormattedAmount), nameof(CanShowEditedHighlights),
+        nameof(IsTypeEdited), nameof(IsDescriptionEdited), nameof(IsPartsNumEdited), nameof(IsAltPartsNumEdited), nameof(IsAmtAfterDiscEdited))] private double _amount;
     [ObservableProperty] private double _discOff;
     
     // Explicitly flag FormattedAmtAfterDisc for UI formatting
@@ -43,7 +44,12 @@ public partial class LineItemModel : ObservableObject
         nameof(QuantityDisplay),
         nameof(RowBackground),
         nameof(IsAmtAfterDiscCritical),
-        nameof(CanShowEditedHighlights))]
+        nameof(CanShowEditedHighlights),
+        nameof(IsTypeEdited),
+        nameof(IsDescriptionEdited),
+        nameof(IsPartsNumEdited),
+        nameof(IsAltPartsNumEdited),
+        nameof(IsAmtAfterDiscEdited))]
     private ProcessType _action = ProcessType.Include;
 
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(RowBackground))] private string _orderMatchBackground = "Transparent";

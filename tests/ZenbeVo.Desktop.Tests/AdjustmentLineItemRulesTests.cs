@@ -121,6 +121,23 @@ public sealed class AdjustmentLineItemRulesTests
         Assert.Equal([expectedPlain, expectedApb, ProcessType.Not_To_Order], items.Select(item => item.Action));
     }
 
+    [Fact]
+    public void LineItem_NotifiesEditHighlightsAndAmountText_WhenActionOrAmountChanges()
+    {
+        var item = Line(1, "PAN", "P1", "BUMPER");
+        item.CaptureBaseline();
+        item.PartsNum = "P2";
+        var raised = new List<string?>();
+        item.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        item.Action = ProcessType.Not_To_Order;
+        item.Amount = 50;
+
+        Assert.False(item.IsPartsNumEdited);
+        Assert.Equal(2, raised.Count(name => name == nameof(LineItemModel.IsPartsNumEdited)));
+        Assert.Contains(nameof(LineItemModel.FormattedAmount), raised);
+    }
+
     private static LineItemModel Line(
         int lineNum, string type, string partNumber, string description,
         double amount = 100, int qty = 1, string lineInd = "", ProcessType action = ProcessType.Include) => new()

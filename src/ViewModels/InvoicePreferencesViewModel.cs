@@ -338,9 +338,10 @@ public partial class InvoicePreferencesViewModel : ObservableObject
             }
 
             // Rebuilding the list picks up a changed company name. Re-selecting the saved supplier
-            // keeps its fields on screen; if the index is unchanged, no change notification is
-            // raised.
+            // keeps its fields on screen; the index is cleared first, so the change handler runs
+            // even when the index is unchanged.
             ReloadSupplierDropdown();
+            SelectedSupplierIndex = -1;
             SelectedSupplierIndex = Suppliers.IndexOf(_currentSupplier);
         }
         catch (Exception ex)
@@ -388,10 +389,12 @@ public partial class InvoicePreferencesViewModel : ObservableObject
             MessageBox.Show(Loc.Get("msg_supplier_deleted", "Supplier deleted successfully."), Loc.Get("tt_success", "Success"), MessageBoxButton.OK, MessageBoxImage.Information);
             
             // The list is only updated after the server confirms the delete. Afterwards the first
-            // supplier is selected, or "New Supplier..." when none remain.
+            // supplier is selected, or "New Supplier..." when none remain; the index is cleared
+            // first, so the change handler runs even when the index is unchanged.
             Suppliers.Remove(_currentSupplier);
             _globalState.CompanyInvoicePreference?.Suppliers?.Remove(_currentSupplier);
             ReloadSupplierDropdown();
+            SelectedSupplierIndex = -1;
             
             if (Suppliers.Count > 0)
             {

@@ -739,9 +739,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         _globalState.ApplyShopDiscount = _preferencesService.GetBoolean("APPLY_SHOP_DISCOUNT", true);
         var serverDiscount = _globalState.DefaultShopDiscount;
         var overrideDiscount = serverDiscount;
-        // A saved override is applied whenever the flag is on, even one outside 0..<100. For
-        // example, server 15 and saved "20" give 20.
-        if (double.TryParse(_preferencesService.GetString("OVERWRITE_DISCOUNT", serverDiscount.ToString()), out var ov))
+        // A saved override is applied whenever the flag is on, but only inside 0..<100. For
+        // example, server 15 and saved "20" give 20; a saved "100" or "-5" keeps 15.
+        if (double.TryParse(_preferencesService.GetString("OVERWRITE_DISCOUNT", serverDiscount.ToString()), out var ov)
+            && ov >= 0 && ov < 100)
             overrideDiscount = ov;
         if (_globalState.ApplyShopDiscount)
             _globalState.DefaultShopDiscount = overrideDiscount;

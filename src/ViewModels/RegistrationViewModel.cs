@@ -93,16 +93,24 @@ public partial class RegistrationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Declared async void, so the constructor does not wait for it and an exception from the API
-    /// call is not caught here. Clients are appended to the list without clearing it first.
-    /// HasClients stays false when there is no group ID or the list is empty, and the screen then
-    /// falls back to the typed client ID.
+    /// Declared async void, so the constructor does not wait for it. Clients are appended to the
+    /// list without clearing it first. HasClients stays false when there is no group ID, the list
+    /// is empty or the request fails, and the screen then falls back to the typed client ID.
     /// </summary>
     private async void LoadClientsAsync()
     {
         if (!string.IsNullOrEmpty(App.ClientGroupId))
         {
-            var list = await _apiService.GetRegistrationClientsAsync(App.ClientGroupId);
+            List<RegistrationClientOption> list;
+            try
+            {
+                list = await _apiService.GetRegistrationClientsAsync(App.ClientGroupId);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[DEBUG] Registration client list failed: {ex.Message}");
+                return;
+            }
             foreach (var item in list) Clients.Add(item);
             
             if (Clients.Count > 0)

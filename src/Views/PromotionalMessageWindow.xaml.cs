@@ -274,7 +274,15 @@ public partial class PromotionalMessageWindow : Window
     {
         // The action callback is awaited before the target opens. If it throws, no browser is
         // opened.
-        await _onAction();
+        try
+        {
+            await _onAction();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[DEBUG] Promotion action failed: {ex}");
+            return;
+        }
         if (Uri.TryCreate(_targetUrl, UriKind.Absolute, out var uri))
         {
             OpenExternal(uri);

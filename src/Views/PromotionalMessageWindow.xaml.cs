@@ -329,7 +329,7 @@ public partial class PromotionalMessageWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show(
-                ZenbeVo.Desktop.Helpers.Loc.Format("ms_browser_error", "Error opening browser: {0}", ex.Message),
+                ZenbeVo.Desktop.Helpers.Loc.Format("ms_open_browser_error", "Error opening browser: {0}", ex.Message),
                 ZenbeVo.Desktop.Helpers.Loc.Get("tt_error", "Error"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);

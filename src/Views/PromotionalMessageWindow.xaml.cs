@@ -13,14 +13,17 @@ public partial class PromotionalMessageWindow : Window
 {
     /// <summary>
     /// One WebView2 environment is created lazily and shared by every popup, so later windows reuse
-    /// the same browser process and user data folder instead of creating a new one each time.
+    /// the same browser process and user data folder instead of creating a new one each time. A
+    /// creation that fails is dropped, so the next popup tries again.
     /// </summary>
-    private static readonly Lazy<Task<CoreWebView2Environment>> BrowserEnvironment =
-        new(() => CoreWebView2Environment.CreateAsync(
+    private static readonly Func<Task<CoreWebView2Environment>> CreateBrowserEnvironment =
+        () => CoreWebView2Environment.CreateAsync(
             browserExecutableFolder: null,
             userDataFolder: Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "ZenbeVo", "Desktop", "WebView2")));
+                "ZenbeVo", "Desktop", "WebView2"));
+
+    private static Lazy<Task<CoreWebView2Environment>> BrowserEnvironment = new(CreateBrowserEnvironment);
 
     private const double DefaultWidth = 400;
     private const double MinimumMessageWidth = 200;
@@ -105,6 +108,10 @@ public partial class PromotionalMessageWindow : Window
                 ex.Message);
             BrowserErrorPanel.Visibility = Visibility.Visible;
             Console.WriteLine($"[DEBUG] WebView2 initialization failed: {ex}");
+            if (!BrowserEnvironment.IsValueCreated || BrowserEnvironment.Value.IsFaulted)
+            {
+                BrowserEnvironment = new(CreateBrowserEnvironment);
+            }
         }
     }
 

@@ -929,6 +929,9 @@ public partial class AdjustmentViewModel : ObservableObject
                     _partsMatchState.Store(_emsFullPath, collected);
                 }
                 RebuildDisplayItems();
+                // The rebuild starts again from the original items, so applied prices are gone and
+                // Apply has to run again, as after Cancel.
+                IsApplied = false;
             }
 
             LoadMessage = string.Empty;
@@ -1050,6 +1053,9 @@ public partial class AdjustmentViewModel : ObservableObject
         }
 
         RebuildDisplayItems();
+        // The rebuild starts again from the original items, so applied prices are gone and Apply
+        // has to run again, as after Cancel.
+        IsApplied = false;
         await Task.CompletedTask;
     }
 

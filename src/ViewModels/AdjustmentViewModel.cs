@@ -641,6 +641,8 @@ public partial class AdjustmentViewModel : ObservableObject
         }
 
         RebuildDisplayItems();
+        // The rebuild drops applied prices, so Apply has to run again.
+        IsApplied = false;
     }
 
     [RelayCommand]
@@ -1166,6 +1168,8 @@ public partial class AdjustmentViewModel : ObservableObject
 
     partial void OnSupplementOnlyChanged(bool value)
     {
+        // The rebuild drops applied prices, so Apply has to run again.
         RebuildDisplayItems();
+        IsApplied = false;
     }
 }

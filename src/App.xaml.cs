@@ -443,7 +443,17 @@ namespace ZenbeVo.Desktop
             mainWindow.DataContext = mainVm;
 
             // Initialize ViewModel
-            bool success = await mainVm.InitializeAsync();
+            bool success;
+            try
+            {
+                success = await mainVm.InitializeAsync();
+            }
+            catch (Exception ex)
+            {
+                // A throw ends startup the same way as a failed initialization below.
+                Console.WriteLine("[DEBUG] Main window initialization failed: " + ex);
+                success = false;
+            }
 
             // Close splash
             CloseSplash();

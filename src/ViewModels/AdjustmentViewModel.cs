@@ -641,6 +641,8 @@ public partial class AdjustmentViewModel : ObservableObject
         }
 
         RebuildDisplayItems();
+        // The rebuild drops applied prices, so Apply has to run again.
+        IsApplied = false;
     }
 
     [RelayCommand]
@@ -929,6 +931,9 @@ public partial class AdjustmentViewModel : ObservableObject
                     _partsMatchState.Store(_emsFullPath, collected);
                 }
                 RebuildDisplayItems();
+                // The rebuild starts again from the original items, so applied prices are gone and
+                // Apply has to run again, as after Cancel.
+                IsApplied = false;
             }
 
             LoadMessage = string.Empty;
@@ -1050,6 +1055,9 @@ public partial class AdjustmentViewModel : ObservableObject
         }
 
         RebuildDisplayItems();
+        // The rebuild starts again from the original items, so applied prices are gone and Apply
+        // has to run again, as after Cancel.
+        IsApplied = false;
         await Task.CompletedTask;
     }
 
@@ -1160,6 +1168,8 @@ public partial class AdjustmentViewModel : ObservableObject
 
     partial void OnSupplementOnlyChanged(bool value)
     {
+        // The rebuild drops applied prices, so Apply has to run again.
         RebuildDisplayItems();
+        IsApplied = false;
     }
 }

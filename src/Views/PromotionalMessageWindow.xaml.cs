@@ -13,14 +13,17 @@ public partial class PromotionalMessageWindow : Window
 {
     /// <summary>
     /// One WebView2 environment is created lazily and shared by every popup, so later windows reuse
-    /// the same browser process and user data folder instead of creating a new one each time.
+    /// the same browser process and user data folder instead of creating a new one each time. A
+    /// creation that fails is dropped, so the next popup tries again.
     /// </summary>
-    private static readonly Lazy<Task<CoreWebView2Environment>> BrowserEnvironment =
-        new(() => CoreWebView2Environment.CreateAsync(
+    private static readonly Func<Task<CoreWebView2Environment>> CreateBrowserEnvironment =
+        () => CoreWebView2Environment.CreateAsync(
             browserExecutableFolder: null,
             userDataFolder: Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "ZenbeVo", "Desktop", "WebView2")));
+                "ZenbeVo", "Desktop", "WebView2"));
+
+    private static Lazy<Task<CoreWebView2Environment>> BrowserEnvironment = new(CreateBrowserEnvironment);
 
     private const double DefaultWidth = 400;
     private const double MinimumMessageWidth = 200;
@@ -105,6 +108,10 @@ public partial class PromotionalMessageWindow : Window
                 ex.Message);
             BrowserErrorPanel.Visibility = Visibility.Visible;
             Console.WriteLine($"[DEBUG] WebView2 initialization failed: {ex}");
+            if (!BrowserEnvironment.IsValueCreated || BrowserEnvironment.Value.IsFaulted)
+            {
+                BrowserEnvironment = new(CreateBrowserEnvironment);
+            }
         }
     }
 
@@ -274,7 +281,15 @@ public partial class PromotionalMessageWindow : Window
     {
         // The action callback is awaited before the target opens. If it throws, no browser is
         // opened.
-        await _onAction();
+        try
+        {
+            await _onAction();
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[DEBUG] Promotion action failed: {ex}");
+            return;
+        }
         if (Uri.TryCreate(_targetUrl, UriKind.Absolute, out var uri))
         {
             OpenExternal(uri);
@@ -321,7 +336,7 @@ public partial class PromotionalMessageWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show(
-                ZenbeVo.Desktop.Helpers.Loc.Format("ms_browser_error", "Error opening browser: {0}", ex.Message),
+                ZenbeVo.Desktop.Helpers.Loc.Format("ms_open_browser_error", "Error opening browser: {0}", ex.Message),
                 ZenbeVo.Desktop.Helpers.Loc.Get("tt_error", "Error"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);

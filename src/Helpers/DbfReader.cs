@@ -104,7 +104,7 @@ public static class DbfReader
             {
                 // A truncated final record stops the read instead of throwing.
                 if (stream.Position + recordSize > stream.Length) break;
-                byte[]? rawRecord = reader.ReadBytes(recordSize);
+                byte[] rawRecord = reader.ReadBytes(recordSize);
                 if (rawRecord.Length != recordSize) break;
                 
                 // 0x2A ('*') marks a deleted record, which is skipped.
@@ -117,8 +117,7 @@ public static class DbfReader
                     {
                         // Latin1 maps every byte to one char, so field offsets in bytes equal char
                         // offsets.
-                        string rawCell = Encoding.Latin1.GetString(rawRecord, field.Offset, field.Length).Trim('\0', ' ');
-                        record[field.Name] = rawCell;
+                        record[field.Name] = Encoding.Latin1.GetString(rawRecord, field.Offset, field.Length).Trim('\0', ' ');
                     }
                 }
                 records.Add(record);

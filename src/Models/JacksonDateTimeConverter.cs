@@ -114,8 +114,7 @@ public sealed class JacksonLocalDateTimeConverter : JsonConverter<DateTime>
         }
         else
         {
-            string frac = local.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
-            writer.WriteStringValue(frac);
+            writer.WriteStringValue(local.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.'));
         }
     }
 

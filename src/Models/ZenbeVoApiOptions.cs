@@ -7,7 +7,7 @@ public class ZenbeVoApiOptions
     /// <summary>
     /// Comma-separated list of field names.
     /// </summary>
-    public string Ad1RemoveList { get; set; } = "INS_CO_ID,INS_CO_NM,CLM_OFC_ID,CLM_OFC_NM";
+    public string Ad1RemoveList { get; set; } = GlobalState.DefaultAd1RemoveList;
     /// <summary>
     /// Null when no separate server URL is configured.
     /// </summary>

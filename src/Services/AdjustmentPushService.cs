@@ -106,7 +106,7 @@ namespace ZenbeVo.Desktop.Services
             var itemsByLine = items.GroupBy(item => item.LineNum).ToDictionary(group => group.Key, group => group.First());
             // Only the LIN file whose base name equals the prefix exactly gets line edits; other
             // LIN files that merely start with the prefix are copied unchanged.
-            var linFile = files.Where(file => file.Extension.Equals(".LIN", StringComparison.OrdinalIgnoreCase)).ToArray()
+            var linFile = files.Where(file => file.Extension.Equals(".LIN", StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault(file => Path.GetFileNameWithoutExtension(file.Name).Equals(prefix, StringComparison.OrdinalIgnoreCase));
             var linFileName = prefix + ".LIN";
             // An empty LIN file fails the push even when no items were chosen.
@@ -271,7 +271,7 @@ namespace ZenbeVo.Desktop.Services
                         Path.GetFileName(estimation.FileName),
                         failedFile.Target,
                         failedFile.BytesRead,
-                        33,
+                        DbfLayout.MinimumHeaderBytes,
                         ex.Message);
                 }
                 return Failure(Loc.Get("ms_push_failed", "Failed to commit files") + ": " + ex.Message);

@@ -188,7 +188,7 @@ public class EmsFileService : IEmsFileService
                     lock (_cacheLock)
                     {
                         // The path is cleaned again because sourcePath from the try block is out
-                        // of scope here. This matches the key written at 141.
+                        // of scope here. This matches the key written in the try block.
                         if (_estimateCacheBySource.TryGetValue(
                             EmsPathAccess.Clean(source.ExportPath),
                             out var cachedEntries))
@@ -614,7 +614,7 @@ public class EmsFileService : IEmsFileService
     }
 
     /// <summary>
-    /// Case-insensitive. Bool at 817 accepts only the listed spellings.
+    /// Case-insensitive. Bool accepts only the listed spellings.
     /// </summary>
     private static bool ParseJavaBoolean(string value)
         => value.Equals("T", StringComparison.OrdinalIgnoreCase)

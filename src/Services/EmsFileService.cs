@@ -750,7 +750,7 @@ public class EmsFileService : IEmsFileService
         var group = new DirectoryInfo(source.ExportPath).GetFiles("*.*", SearchOption.TopDirectoryOnly)
             .Where(file => EmsEstimateCleanup.IsEstimateFile(file.Name, prefix))
             .ToList();
-        var line = group.FirstOrDefault(file =>
+        var linFile = group.FirstOrDefault(file =>
             Path.GetFileNameWithoutExtension(file.Name).Equals(prefix, StringComparison.OrdinalIgnoreCase)
             && file.Extension.Equals(".LIN", StringComparison.OrdinalIgnoreCase));
         // The estimate's first AD2 is used.
@@ -777,9 +777,9 @@ public class EmsFileService : IEmsFileService
                 ad2Error = ex.Message;
             }
         }
-        var lineItems = line == null
+        var lineItems = linFile == null
             ? new List<Dictionary<string, string>>()
-            : DbfReader.ReadAllRecords(line.FullName);
+            : DbfReader.ReadAllRecords(linFile.FullName);
         var lineRecords = lineItems.Select(BuildLineItemRecord).ToList();
 
         // The estimate-ENV timestamp, rounded to the nearest whole second, identifies
@@ -790,7 +790,7 @@ public class EmsFileService : IEmsFileService
         var roundedReceivedTime = estimateModifiedUtc.AddMilliseconds(500);
         // The time holds a UTC value but is tagged Unspecified, so later serialization adds no
         // offset.
-        var localReceivedTime = new DateTime(
+        var receivedTime = new DateTime(
             roundedReceivedTime.Ticks - roundedReceivedTime.Ticks % TimeSpan.TicksPerSecond,
             DateTimeKind.Unspecified);
 
@@ -835,7 +835,7 @@ public class EmsFileService : IEmsFileService
         // Queue/search snapshot of the estimate's vehicle and parts.
         var vehicle = new EmsVehicleDto
         {
-            EmsDate = localReceivedTime, FileName = estimation.FileName,
+            EmsDate = receivedTime, FileName = estimation.FileName,
             Year = estimation.Year.Trim(), Make = estimation.Make.Trim(), Model = estimation.Model.Trim(),
             Vin = estimation.Vin,
             Insurer = estimation.InsuranceCompany, ClaimNumber = estimation.ClaimNum,
@@ -852,7 +852,7 @@ public class EmsFileService : IEmsFileService
             ClaimCity = estimation.ClaimCity,
             ClaimCountry = estimation.ClaimCountry,
             LineItems = lineRecords,
-            FileDate = localReceivedTime
+            FileDate = receivedTime
         };
 
         return new ScheduledEstimatePayload

@@ -21,7 +21,7 @@ internal static class AdjustmentPartsRequest
         var emsDate = fileDate.AddMilliseconds(500);
         emsDate = new DateTime(emsDate.Ticks - emsDate.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Unspecified);
 
-        var request = new EmsVehicleDto
+        return new EmsVehicleDto
         {
             EmsDate = emsDate,
             FileName = estimation.FileName,
@@ -50,7 +50,5 @@ internal static class AdjustmentPartsRequest
                 })
                 .ToList()
         };
-
-        return request;
     }
 }

@@ -6,7 +6,7 @@ namespace ZenbeVo.Desktop.Services;
 public static class AdjustmentReportMapper
 {
     public static LineItemReportRequest Create(
-        Models.Estimation estimation,
+        Estimation estimation,
         string roId,
         IEnumerable<LineItemModel> items,
         IReadOnlyCollection<PartsType> configuredTypes)

@@ -22,16 +22,14 @@ namespace ZenbeVo.Desktop.Services
             {
                 using (Aes aesAlg = Aes.Create())
                 {
+                    aesAlg.Key = _key;
+                    aesAlg.Mode = CipherMode.ECB;
+                    aesAlg.Padding = PaddingMode.PKCS7;
+                    using (ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV))
                     {
-                        aesAlg.Key = _key;
-                        aesAlg.Mode = CipherMode.ECB;
-                        aesAlg.Padding = PaddingMode.PKCS7;
-                        using (ICryptoTransform encryptor = aesAlg.CreateEncryptor(aesAlg.Key, aesAlg.IV))
-                        {
-                            byte[] plainBytes = Encoding.UTF8.GetBytes(strToEncrypt);
-                            byte[] encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
-                            return Convert.ToBase64String(encryptedBytes);
-                        }
+                        byte[] plainBytes = Encoding.UTF8.GetBytes(strToEncrypt);
+                        byte[] encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
+                        return Convert.ToBase64String(encryptedBytes);
                     }
                 }
             }

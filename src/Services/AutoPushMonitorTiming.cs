@@ -2,11 +2,11 @@ using System.IO;
 
 namespace ZenbeVo.Desktop.Services;
 
-// AutoPushMonitor の時間バジェットと依存を TDD 用に差し替え可能にする値（BDD-15）。
-// 既定値（Default）が本番挙動、検証パスだけが with で差し替える（確認可能な注入口 B-2-75）。
+// AutoPushMonitor's time budget and dependencies, as values that tests can replace.
+// Default is the production behaviour; only tests replace values, with `with`.
 internal sealed record AutoPushMonitorTiming
 {
-    // コンストラクタは宣言順の位置引数。
+    // The constructor takes positional arguments in declaration order.
     public AutoPushMonitorTiming(TimeSpan Debounce, TimeSpan Poll, TimeSpan Scan, int MaxRetries = 10)
     {
         this.Debounce = Debounce;
@@ -21,24 +21,26 @@ internal sealed record AutoPushMonitorTiming
         ListFolderFiles = path => Directory.GetFiles(path);
     }
 
-    // 静定待ちのデバウンス窓。
-    // B-F 暫定値。本番全店展開の安定化対策として検証後に既定値を見直す（#9）。
+    // The debounce window that waits for the files to settle.
+    // A provisional value: the default is to be reviewed after verification, to keep the
+    // production rollout to all shops stable.
     public TimeSpan Debounce { get; init; }
 
-    // 書換え検出用のポーリング周期。
+    // The polling interval for detecting rewritten files.
     public TimeSpan Poll { get; init; }
 
-    // 失敗（例外等）だったファイルの再試行ウィンドウ（#3 復旧契約）。
-    // Debounce・Poll と別建てにし、結果にかかわらず常に Scan 周期でポーリングする。
+    // The retry window for files that failed (with an exception or the like), so they recover.
+    // It is kept apart from Debounce and Poll; polling runs every Scan interval whatever the result.
     public TimeSpan Scan { get; init; }
 
-    // 送信失敗時の再送上限回数（総試行 = 1 + MaxRetries = 11）。
+    // The most resends after a failed send (total attempts = 1 + MaxRetries = 11).
     public int MaxRetries { get; init; }
 
-    // GAS のクォータ外リトライ窓（6 分）を超えて復旧させる、再送に使う指数バックオフ。
+    // The exponential backoff used for resends, so recovery outlasts GAS's out-of-quota retry
+    // window (6 minutes).
     internal Func<int, TimeSpan> ServerRetryDelay { get; init; }
 
-    // ポーリングの列挙を差し替える（I/O 失敗フォールト用）。
+    // The folder listing used when polling; tests replace it to inject I/O failures.
     internal Func<string, string[]> ListFolderFiles { get; init; }
 
     /// <summary>
@@ -53,7 +55,8 @@ internal sealed record AutoPushMonitorTiming
         MaxRetries = this.MaxRetries;
     }
 
-    // 本番バジェット。BDD-15 の差し替えはコンストラクタ引数シームの相対上書きで行う（B-2-75）。
+    // The production budget. Tests replace it by overriding values through the constructor
+    // arguments, relative to these.
     internal static AutoPushMonitorTiming Default { get; } =
         new AutoPushMonitorTiming(TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1), TimeSpan.FromMinutes(10));
 }

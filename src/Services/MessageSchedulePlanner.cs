@@ -37,9 +37,7 @@ internal static class MessageSchedulePlanner
         }
 
         // Any time part out of range stops the schedule.
-        if (!string.IsNullOrWhiteSpace(settings.EndDate)
-            && string.CompareOrdinal(currentDate, settings.EndDate) > 0
-            || settings.EffectiveScheduledHour is < 0 or > 23
+        if (settings.EffectiveScheduledHour is < 0 or > 23
             || settings.EffectiveScheduledMinute is < 0 or > 59
             || settings.EffectiveScheduledSecond is < 0 or > 59)
         {

@@ -121,10 +121,10 @@ public partial class LineItemModel : ObservableObject
             if (!HasOrderedQuantity) return Qty.ToString();
             // With no OriginalQty the full quantity is rebuilt as Qty plus OrderedQuantity.
             // Example: Qty 2 and OrderedQuantity 3 give 5.
-            var brandQty = OriginalQty > 0 ? OriginalQty : Qty + OrderedQuantity;
+            var fullQty = OriginalQty > 0 ? OriginalQty : Qty + OrderedQuantity;
             // A Not_To_Order line that is fully ordered shows the full quantity, not the leftover
             // Qty.
-            if (Action == ProcessType.Not_To_Order && OrderedQuantity >= brandQty) return brandQty.ToString();
+            if (Action == ProcessType.Not_To_Order && OrderedQuantity >= fullQty) return fullQty.ToString();
             return Qty.ToString();
         }
     }
@@ -133,11 +133,11 @@ public partial class LineItemModel : ObservableObject
     {
         get
         {
-            var brandQty = OriginalQty > 0 ? OriginalQty : System.Math.Max(Qty, 1);
+            var fullQty = OriginalQty > 0 ? OriginalQty : System.Math.Max(Qty, 1);
             // Once part of the line is ordered, the choices run from 1 to the full quantity, with
             // at least one entry. Example: OriginalQty 4 gives 1, 2, 3, 4. Before that the only
             // choice is the current Qty.
-            return HasOrderedQuantity ? Enumerable.Range(1, System.Math.Max(brandQty, 1)).ToList() : new[] { Qty };
+            return HasOrderedQuantity ? Enumerable.Range(1, System.Math.Max(fullQty, 1)).ToList() : new[] { Qty };
         }
     }
 

@@ -18,4 +18,4 @@ public enum ProcessType
     Include,
     Not_To_Order,
     Not_To_Change
-};
+}

@@ -457,7 +457,7 @@ public partial class AdjustmentViewModel : ObservableObject
     {
         // Included lines with an ordered quantity keep the Qty the user chose across the rebuild,
         // keyed by LineNum. Two lines with the same LineNum would make ToDictionary throw.
-        var originalQuantities = LineItems
+        var preservedRemainingQuantities = LineItems
             .Where(item => item.HasOrderedQuantity && item.Action == ProcessType.Include)
             .ToDictionary(item => item.LineNum, item => item.Qty);
         var displayItems = _lineItemRules.BuildDisplayItems(
@@ -465,7 +465,7 @@ public partial class AdjustmentViewModel : ObservableObject
             SupplementOnly,
             _manualOverrides,
             _partsMatch,
-            originalQuantities);
+            preservedRemainingQuantities);
 
         LineItems.Clear();
         foreach (var item in displayItems)
@@ -1039,15 +1039,15 @@ public partial class AdjustmentViewModel : ObservableObject
             }
         }
 
-        var originalLine = LineItems.FirstOrDefault(line => line.LineNum == lineNumber);
-        if (originalLine is not null && _partsMatch is not null)
+        var displayedLine = LineItems.FirstOrDefault(line => line.LineNum == lineNumber);
+        if (displayedLine is not null && _partsMatch is not null)
         {
             // The invoice records the part number and description shown on the line at the time of
             // issue.
             _partsMatch.OrderedInvoices.Add(new OrderedInvoice
             {
-                Pn = originalLine.PartsNum,
-                PartsName = originalLine.Description,
+                Pn = displayedLine.PartsNum,
+                PartsName = displayedLine.Description,
                 Qty = quantity,
                 InvoiceDate = DateTime.Now,
                 InvoiceNumber = invoiceNumber,

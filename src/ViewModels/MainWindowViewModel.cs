@@ -235,8 +235,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             }
             // With no status reported yet, this shows the Waiting text.
             var status = _pushActivity?.AutoStatus ?? new AutoPushStatus(AutoPushStage.Waiting, "", null);
-            string phase = status.StageText();
-            var text = phase;
+            var text = status.StageText();
             // Only skipped files carry a reason. For example, "Skipped: a.ems: duplicate".
             if (status.Stage == AutoPushStage.Skipped && !string.IsNullOrWhiteSpace(status.Detail))
             {
@@ -972,10 +971,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             _ => IsSortAscending ? query.OrderBy(e => e.FileDate) : query.OrderByDescending(e => e.FileDate)
         };
 
-        var list = query.ToList();
         // A new collection is assigned, so bindings pick up the whole result through one property
         // change.
-        FilteredEstimations = new ObservableCollection<Estimation>(list);
+        FilteredEstimations = new ObservableCollection<Estimation>(query.ToList());
         FileCountText = string.Format(_localization.GetString("lb_files", "{0} file(s)"), FilteredEstimations.Count);
     }
 

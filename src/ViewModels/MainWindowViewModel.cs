@@ -662,17 +662,17 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         else
         {
-            foreach (var e in exportPaths)
+            foreach (var exportPath in exportPaths)
             {
-                var normalizedExport = EmsPathAccess.Clean(e);
+                var normalizedExport = EmsPathAccess.Clean(exportPath);
                 // Unreadable paths report only that problem, not also a duplicate.
                 if (!EmsPathAccess.CanReadDirectory(normalizedExport))
                 {
-                    errorMessages.Add(Loc.Get("ms_export_path_invalid", "Export path is missing or unreadable: ") + e);
+                    errorMessages.Add(Loc.Get("ms_export_path_invalid", "Export path is missing or unreadable: ") + exportPath);
                 }
                 else if (pathCounts[normalizedExport] > 1)
                 {
-                    errorMessages.Add(Loc.Get("ms_export_path_dup", "Export path duplicated: ") + e);
+                    errorMessages.Add(Loc.Get("ms_export_path_dup", "Export path duplicated: ") + exportPath);
                 }
             }
         }
@@ -683,26 +683,26 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         }
         else
         {
-            foreach (var e in tradPaths)
+            foreach (var traderPath in tradPaths)
             {
-                var normalizedTrader = EmsPathAccess.Clean(e);
+                var normalizedTrader = EmsPathAccess.Clean(traderPath);
                 // Missing trader directories are created here.
                 if (!Directory.Exists(normalizedTrader))
                 {
                     // Trader folders are the write target, so a missing one is created rather than
                     // reported.
                     try { Directory.CreateDirectory(normalizedTrader); }
-                    catch { errorMessages.Add(Loc.Get("ms_trader_path_not_created", "Could not create Trader path: ") + e); }
+                    catch { errorMessages.Add(Loc.Get("ms_trader_path_not_created", "Could not create Trader path: ") + traderPath); }
                 }
                 // The Exists checks stop a folder that could not be created from also being
                 // reported as unwritable or duplicated.
                 if (Directory.Exists(normalizedTrader) && !EmsPathAccess.CanWriteDirectory(normalizedTrader))
                 {
-                    errorMessages.Add(Loc.Get("ms_trader_path_invalid", "Trader path is not writable: ") + e);
+                    errorMessages.Add(Loc.Get("ms_trader_path_invalid", "Trader path is not writable: ") + traderPath);
                 }
                 else if (Directory.Exists(normalizedTrader) && pathCounts[normalizedTrader] > 1)
                 {
-                    errorMessages.Add(Loc.Get("ms_trader_path_dup", "Trader path duplicated: ") + e);
+                    errorMessages.Add(Loc.Get("ms_trader_path_dup", "Trader path duplicated: ") + traderPath);
                 }
             }
         }

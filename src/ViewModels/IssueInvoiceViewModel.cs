@@ -339,7 +339,7 @@ public partial class IssueInvoiceViewModel : ObservableObject
         // cannot fail on the same text.
         TryParseMoney(ListPriceText, _match.ListPrice, out double price);
         var taxes = ResolveTaxes(out double taxRate);
-        var invoice = new Invoice
+        return new Invoice
         {
             InvoiceNumber = long.Parse(InvoiceNumberText, CultureInfo.InvariantCulture),
             InvoiceDate = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
@@ -354,8 +354,6 @@ public partial class IssueInvoiceViewModel : ObservableObject
             Taxes = taxes,
             TaxRate = taxRate,
         };
-
-        return invoice;
     }
 
     /// <summary>Build issue request.</summary>

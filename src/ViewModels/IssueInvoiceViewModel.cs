@@ -7,7 +7,7 @@ using ZenbeVo.Desktop.Views;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows;
-using ViewLoc = ZenbeVo.Desktop.Helpers.Loc;
+using ZenbeVo.Desktop.Helpers;
 
 namespace ZenbeVo.Desktop.ViewModels;
 
@@ -54,11 +54,11 @@ public partial class IssueInvoiceViewModel : ObservableObject
         }
     }
     public string PreferenceSourceSummary =>
-        ViewLoc.Format(
+        Loc.Format(
             "lb_pref_using",
             "Using: {0} — {1}",
-            string.IsNullOrWhiteSpace(InvoicePreference.CompanyName) ? ViewLoc.Get("lb_no_company_name", "(no company name)") : InvoicePreference.CompanyName,
-            ViewLoc.Get(UseCloudPreference ? "lb_pref_cloud" : "lb_pref_workstation", UseCloudPreference ? "Cloud profile" : "This workstation"));
+            string.IsNullOrWhiteSpace(InvoicePreference.CompanyName) ? Loc.Get("lb_no_company_name", "(no company name)") : InvoicePreference.CompanyName,
+            Loc.Get(UseCloudPreference ? "lb_pref_cloud" : "lb_pref_workstation", UseCloudPreference ? "Cloud profile" : "This workstation"));
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsPriceReadOnly))]
     private bool canEditPrice;
@@ -166,7 +166,7 @@ public partial class IssueInvoiceViewModel : ObservableObject
         if (validation is not null)
         {
             StatusMessage = validation;
-            MessageBox.Show(validation, ViewLoc.Get("tt_invoice", "Invoice"),
+            MessageBox.Show(validation, Loc.Get("tt_invoice", "Invoice"),
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -184,10 +184,10 @@ public partial class IssueInvoiceViewModel : ObservableObject
             // An empty response is treated as a server failure and nothing is saved or opened.
             if (pdfBytes.Length == 0)
             {
-                StatusMessage = ViewLoc.Get("ms_pdf_server_failed", "Failed to generate PDF from server.");
+                StatusMessage = Loc.Get("ms_pdf_server_failed", "Failed to generate PDF from server.");
                 MessageBox.Show(
                     StatusMessage,
-                    ViewLoc.Get("tt_error", "Error"),
+                    Loc.Get("tt_error", "Error"),
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
                 return;
@@ -201,7 +201,7 @@ public partial class IssueInvoiceViewModel : ObservableObject
         catch (Exception ex)
         {
             StatusMessage = ex.Message;
-            MessageBox.Show(ex.Message, ViewLoc.Get("tt_error", "Error"),
+            MessageBox.Show(ex.Message, Loc.Get("tt_error", "Error"),
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
@@ -217,7 +217,7 @@ public partial class IssueInvoiceViewModel : ObservableObject
         if (validation is not null)
         {
             StatusMessage = validation;
-            MessageBox.Show(validation, ViewLoc.Get("tt_invoice", "Invoice"),
+            MessageBox.Show(validation, Loc.Get("tt_invoice", "Invoice"),
                 MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
@@ -232,7 +232,7 @@ public partial class IssueInvoiceViewModel : ObservableObject
             if (!response.Success)
             {
                 StatusMessage = response.Message;
-                MessageBox.Show(response.Message, ViewLoc.Get("tt_invoice", "Invoice"), MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(response.Message, Loc.Get("tt_invoice", "Invoice"), MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -273,7 +273,7 @@ public partial class IssueInvoiceViewModel : ObservableObject
             StatusMessage = ex.Message;
             // The full exception text is shown here, whereas the status line keeps only the
             // message.
-            MessageBox.Show(ex.ToString(), ViewLoc.Get("tt_error", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(ex.ToString(), Loc.Get("tt_error", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
@@ -304,30 +304,30 @@ public partial class IssueInvoiceViewModel : ObservableObject
         Description = Description?.Trim() ?? string.Empty;
         InvoiceNumberText = InvoiceNumberText?.Trim() ?? string.Empty;
 
-        if (string.IsNullOrWhiteSpace(Description)) return ViewLoc.Get("ms_desc_required", "Description is required.");
-        if (Description.Length > 200) return ViewLoc.Get("ms_desc_too_long", "Description is too long.");
-        if (string.IsNullOrWhiteSpace(InvoiceNumberText)) return ViewLoc.Get("ms_invoice_num_required", "Invoice number is required.");
+        if (string.IsNullOrWhiteSpace(Description)) return Loc.Get("ms_desc_required", "Description is required.");
+        if (Description.Length > 200) return Loc.Get("ms_desc_too_long", "Description is too long.");
+        if (string.IsNullOrWhiteSpace(InvoiceNumberText)) return Loc.Get("ms_invoice_num_required", "Invoice number is required.");
         // Only integers in long range are accepted, in the same invariant format used when the
         // field is filled from nextInvoiceNumber.
         if (!long.TryParse(InvoiceNumberText, NumberStyles.Integer, CultureInfo.InvariantCulture, out long invoiceNumber))
-            return ViewLoc.Get("ms_invoice_num_number", "Invoice number must be a number");
+            return Loc.Get("ms_invoice_num_number", "Invoice number must be a number");
         // Duplicates are checked only against the invoices known for this match, so this test is
         // limited to that list.
         if (_match.Invoices.Any(invoice => invoice.InvoiceNumber == invoiceNumber))
-            return ViewLoc.Get("ms_invoice_num_exists", "Invoice number already exists.");
+            return Loc.Get("ms_invoice_num_exists", "Invoice number already exists.");
 
-        if (SelectedQuantity < 1) return ViewLoc.Get("ms_qty_required", "Quantity is required.");
+        if (SelectedQuantity < 1) return Loc.Get("ms_qty_required", "Quantity is required.");
 
         // Check sum of active invoice Qty <= match Qty
         int maxQty = Math.Min(_itemQty, _match.Qty);
         foreach (var inv in _match.Invoices.Where(invoice => !invoice.IsVoided))
             maxQty -= inv.Qty;
-        if (maxQty < SelectedQuantity) return ViewLoc.Get("ms_qty_exceeds", "Quantity exceeds available inventory.");
+        if (maxQty < SelectedQuantity) return Loc.Get("ms_qty_exceeds", "Quantity exceeds available inventory.");
 
         if (!TryParseMoney(ListPriceText, _match.ListPrice, out _))
-            return ViewLoc.Get("ms_list_price_numeric", "List price must be numeric.");
+            return Loc.Get("ms_list_price_numeric", "List price must be numeric.");
         if (!TryParseMoney(CostText, _match.Cost, out _))
-            return ViewLoc.Get("ms_cost_numeric", "Cost must be numeric.");
+            return Loc.Get("ms_cost_numeric", "Cost must be numeric.");
 
         return null;
     }

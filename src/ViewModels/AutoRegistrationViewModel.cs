@@ -17,7 +17,7 @@ public partial class AutoRegistrationViewModel : ObservableObject
     private readonly IPreferencesService _preferencesService;
     private readonly IHardwareInfoService _hardwareInfoService;
 
-    public static string OtherClientName => Helpers.Loc.Get("lb_other_client", "Other (register manually)");
+    public static string OtherClientName => Loc.Get("lb_other_client", "Other (register manually)");
 
     public AutoRegistrationOutcome Outcome { get; private set; }
     public Action? OnRegistrationSuccess { get; set; }
@@ -75,7 +75,7 @@ public partial class AutoRegistrationViewModel : ObservableObject
     {
         if (SelectedClient == null)
         {
-            ErrorMessage = Helpers.Loc.Get("ms_select_client_to_register", "Please select a client to register");
+            ErrorMessage = Loc.Get("ms_select_client_to_register", "Please select a client to register");
             return;
         }
 
@@ -104,7 +104,7 @@ public partial class AutoRegistrationViewModel : ObservableObject
             {
                 System.Windows.MessageBox.Show(
                     result.Message,
-                    Helpers.Loc.Get("tt_license_error", "License Error"),
+                    Loc.Get("tt_license_error", "License Error"),
                     System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 System.Windows.Application.Current.Shutdown(0);
                 return;
@@ -124,8 +124,8 @@ public partial class AutoRegistrationViewModel : ObservableObject
                 if (result.StatusCode == 1)
                 {
                     System.Windows.MessageBox.Show(
-                        Helpers.Loc.Get("ms_registration_successful", "Registration successful."),
-                        Helpers.Loc.Get("tt_success", "Success"),
+                        Loc.Get("ms_registration_successful", "Registration successful."),
+                        Loc.Get("tt_success", "Success"),
                         System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
 
                     Outcome = AutoRegistrationOutcome.Registered;
@@ -134,9 +134,9 @@ public partial class AutoRegistrationViewModel : ObservableObject
                 else
                 {
                     System.Windows.MessageBox.Show(
-                        Helpers.Loc.Get("ms_ws_portal_license",
+                        Loc.Get("ms_ws_portal_license",
                             "Your workstation account has been created. Please log in to the portal to issue the license to this workstation before use."),
-                        Helpers.Loc.Get("tt_registration_info", "Registration Information"),
+                        Loc.Get("tt_registration_info", "Registration Information"),
                         System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
 
                     System.Windows.Application.Current.Shutdown(0);
@@ -146,13 +146,13 @@ public partial class AutoRegistrationViewModel : ObservableObject
 
             // Any other status shows the failure and falls back to the manual form. An empty
             // server message is replaced by a generic prompt.
-            var errMsg = Helpers.Loc.Format("ms_reg_failed_prefix", "Registration Failed.\n{0}",
+            var errMsg = Loc.Format("ms_reg_failed_prefix", "Registration Failed.\n{0}",
                 string.IsNullOrEmpty(result.Message)
-                    ? Helpers.Loc.Get("ms_reg_info_error", "Please fill all fields")
+                    ? Loc.Get("ms_reg_info_error", "Please fill all fields")
                     : result.Message);
 
             System.Windows.MessageBox.Show(errMsg,
-                Helpers.Loc.Get("tt_error", "Error"),
+                Loc.Get("tt_error", "Error"),
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             ErrorMessage = errMsg;
 
@@ -161,9 +161,9 @@ public partial class AutoRegistrationViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ErrorMessage = Helpers.Loc.Format("ms_error_prefix", "An error occurred:\n{0}", ex.Message);
+            ErrorMessage = Loc.Format("ms_error_prefix", "An error occurred:\n{0}", ex.Message);
             System.Windows.MessageBox.Show(ErrorMessage,
-                Helpers.Loc.Get("tt_error", "Error"),
+                Loc.Get("tt_error", "Error"),
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             Outcome = AutoRegistrationOutcome.Manual;
             OnManual?.Invoke();

@@ -586,10 +586,10 @@ public partial class InvoicePreferencesViewModel : ObservableObject
         // The rate is written with the invariant culture, so that parse is tried first. The
         // current culture is a second chance, for a value typed with a local decimal separator. If
         // both fail, LocalCompanyTaxRate keeps its previous value, which is 0 on first load.
-        if (double.TryParse(rateStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariantRate)
-            || double.TryParse(rateStr, NumberStyles.Float, CultureInfo.CurrentCulture, out invariantRate))
+        if (double.TryParse(rateStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedRate)
+            || double.TryParse(rateStr, NumberStyles.Float, CultureInfo.CurrentCulture, out parsedRate))
         {
-            LocalCompanyTaxRate = invariantRate;
+            LocalCompanyTaxRate = parsedRate;
         }
 
         // The province is read after the stored tax rate, so for Canadian accounts the

@@ -857,23 +857,23 @@ public partial class InvoicePreferencesViewModel : ObservableObject
         }
     }
 
-    private void PopulateSupplierFields(InvoicePreferenceSupplier s)
+    private void PopulateSupplierFields(InvoicePreferenceSupplier supplier)
     {
-        CompanyName = s.CompanyName ?? string.Empty;
-        CompanyAddress1 = s.CompanyAddress1 ?? string.Empty;
-        CompanyAddress2 = s.CompanyAddress2 ?? string.Empty;
-        CompanyCity = s.CompanyCity ?? string.Empty;
-        CompanyZip = s.CompanyZip ?? string.Empty;
-        CompanyPhone = s.CompanyPhone ?? string.Empty;
-        CompanyEmail = s.CompanyEmail ?? string.Empty;
-        CompanyTaxId = s.SupplierTaxId ?? string.Empty;
-        CompanyTaxName = s.SupplierTaxName ?? string.Empty;
-        CompanyTaxRate = s.SupplierTaxRate ?? 0;
+        CompanyName = supplier.CompanyName ?? string.Empty;
+        CompanyAddress1 = supplier.CompanyAddress1 ?? string.Empty;
+        CompanyAddress2 = supplier.CompanyAddress2 ?? string.Empty;
+        CompanyCity = supplier.CompanyCity ?? string.Empty;
+        CompanyZip = supplier.CompanyZip ?? string.Empty;
+        CompanyPhone = supplier.CompanyPhone ?? string.Empty;
+        CompanyEmail = supplier.CompanyEmail ?? string.Empty;
+        CompanyTaxId = supplier.SupplierTaxId ?? string.Empty;
+        CompanyTaxName = supplier.SupplierTaxName ?? string.Empty;
+        CompanyTaxRate = supplier.SupplierTaxRate ?? 0;
         // The province is assigned last so that, for Canadian accounts, its change handler
         // replaces the tax name and rate loaded just above with the province totals. The explicit
         // call below covers the case where the province text is unchanged and no change
         // notification is raised.
-        SelectedCompanyProvince = s.CompanyProvince ?? string.Empty;
+        SelectedCompanyProvince = supplier.CompanyProvince ?? string.Empty;
         UpdateTaxFieldsForSelectedProvince();
     }
 

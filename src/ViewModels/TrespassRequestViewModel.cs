@@ -141,9 +141,7 @@ public partial class TrespassRequestViewModel : ObservableObject
 
         if (SelectedTabIndex == 0 && string.IsNullOrWhiteSpace(requestedClientName))
         {
-            ErrorMessage = SelectedTabIndex == 0
-                ? Loc.Get("ms_trespass_register_required", "Enter the client name, contact person, phone or email, street address, province/state, and country.")
-                : Loc.Get("ms_trespass_exemption_contact_required", "Enter the contact person, phone or email, street address, province/state, and country.");
+            ErrorMessage = Loc.Get("ms_trespass_register_required", "Enter the client name, contact person, phone or email, street address, province/state, and country.");
             return;
         }
 

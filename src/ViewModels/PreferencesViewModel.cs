@@ -112,7 +112,8 @@ public partial class PreferencesViewModel : ObservableObject
     [ObservableProperty]
     private string _pdfEmsExportPath = "";
 
-    [ObservableProperty]    private string _autoPushNotificationEmails = string.Empty;
+    [ObservableProperty]
+    private string _autoPushNotificationEmails = string.Empty;
     public ObservableCollection<string> LoadPeriodOptions { get; } = new();
     public ObservableCollection<string> LoadNumberOptions { get; } = new();
 

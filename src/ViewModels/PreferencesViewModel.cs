@@ -216,15 +216,15 @@ public partial class PreferencesViewModel : ObservableObject
         LoadNumberIndex = _globalState.LoadNumber;
         ApplyShopDiscount = _preferencesService.GetBoolean("APPLY_SHOP_DISCOUNT", true);
         
-        var globalDisc = _globalState.DefaultShopDiscount;
+        var discount = _globalState.DefaultShopDiscount;
         // A discount saved locally that parses takes precedence over the global default. An empty
         // or unparsable string falls back to the global value.
         if (double.TryParse(_preferencesService.GetString("OVERWRITE_DISCOUNT", ""), out var prefDisc))
         {
-            globalDisc = prefDisc;
+            discount = prefDisc;
         }
         
-        OverwriteDiscount = ApplyShopDiscount ? globalDisc : 0.0; 
+        OverwriteDiscount = ApplyShopDiscount ? discount : 0.0; 
         
         // A threshold of 0 or less shows as 1, the same floor that Save applies.
         PriceThreshold = _globalState.PriceThreshold > 0 ? _globalState.PriceThreshold : 1;

@@ -415,10 +415,10 @@ public partial class PreferencesViewModel : ObservableObject
 
             try 
             {
-                var c = _preferencesService.GetString("CLIENT", "");
-                var s = _preferencesService.GetString("STATION", "");
-                var m = _globalState.MachineId;
-                await _apiService.UpdatePartsPrefAsync(c, s, m, selectedKeepTypes);
+                var clientId = _preferencesService.GetString("CLIENT", "");
+                var station = _preferencesService.GetString("STATION", "");
+                var machineId = _globalState.MachineId;
+                await _apiService.UpdatePartsPrefAsync(clientId, station, machineId, selectedKeepTypes);
             }
             catch (Exception ex) 
             { 
@@ -486,10 +486,10 @@ public partial class PreferencesViewModel : ObservableObject
         {
             try
             {
-                var c = _preferencesService.GetString("CLIENT", "");
-                var s = _preferencesService.GetString("STATION", "");
-                var m = _globalState.MachineId;
-                await _apiService.UpdateEmsFolderConfigAsync(c, s, m, cleanExportPaths, cleanTraderPaths);
+                var clientId = _preferencesService.GetString("CLIENT", "");
+                var station = _preferencesService.GetString("STATION", "");
+                var machineId = _globalState.MachineId;
+                await _apiService.UpdateEmsFolderConfigAsync(clientId, station, machineId, cleanExportPaths, cleanTraderPaths);
             }
             catch (Exception ex)
             {
@@ -505,10 +505,10 @@ public partial class PreferencesViewModel : ObservableObject
             _preferencesService.SetInt("PRICE_THRESHOLD", safeThreshold);
             try
             {
-                var c = _preferencesService.GetString("CLIENT", "");
-                var s = _preferencesService.GetString("STATION", "");
-                var m = _globalState.MachineId;
-                await _apiService.SavePriceThresholdAsync(c, s, m, safeThreshold);
+                var clientId = _preferencesService.GetString("CLIENT", "");
+                var station = _preferencesService.GetString("STATION", "");
+                var machineId = _globalState.MachineId;
+                await _apiService.SavePriceThresholdAsync(clientId, station, machineId, safeThreshold);
             }
             catch (Exception ex)
             {

@@ -460,20 +460,20 @@ public partial class PreferencesViewModel : ObservableObject
         // the sources.
         foreach (var source in EmsSources)
         {
-            var s = _globalState.EmsSources.FirstOrDefault(x => x.Name == source.Name);
-            if (s != null)
+            var globalSource = _globalState.EmsSources.FirstOrDefault(x => x.Name == source.Name);
+            if (globalSource != null)
             {
                 var cleanExport = CleanPath(source.ExportPath);
                 var cleanTrader = CleanPath(source.TraderPath);
                 // A change to any one source sends the complete export and trader lists, not just
                 // the source that changed.
-                if (s.ExportPath != cleanExport || s.TraderPath != cleanTrader)
+                if (globalSource.ExportPath != cleanExport || globalSource.TraderPath != cleanTrader)
                 {
                     emsPathChanged = true;
                 }
                 
-                s.ExportPath = cleanExport;
-                s.TraderPath = cleanTrader;
+                globalSource.ExportPath = cleanExport;
+                globalSource.TraderPath = cleanTrader;
                 _preferencesService.SetString(PreferenceKeys.ExportPath(source.Name), cleanExport);
                 _preferencesService.SetString(PreferenceKeys.TraderPath(source.Name), cleanTrader);
                 

@@ -112,7 +112,8 @@ public partial class PreferencesViewModel : ObservableObject
     [ObservableProperty]
     private string _pdfEmsExportPath = "";
 
-    [ObservableProperty]    private string _autoPushNotificationEmails = string.Empty;
+    [ObservableProperty]
+    private string _autoPushNotificationEmails = string.Empty;
     public ObservableCollection<string> LoadPeriodOptions { get; } = new();
     public ObservableCollection<string> LoadNumberOptions { get; } = new();
 
@@ -215,15 +216,15 @@ public partial class PreferencesViewModel : ObservableObject
         LoadNumberIndex = _globalState.LoadNumber;
         ApplyShopDiscount = _preferencesService.GetBoolean("APPLY_SHOP_DISCOUNT", true);
         
-        var globalDisc = _globalState.DefaultShopDiscount;
+        var discount = _globalState.DefaultShopDiscount;
         // A discount saved locally that parses takes precedence over the global default. An empty
         // or unparsable string falls back to the global value.
         if (double.TryParse(_preferencesService.GetString("OVERWRITE_DISCOUNT", ""), out var prefDisc))
         {
-            globalDisc = prefDisc;
+            discount = prefDisc;
         }
         
-        OverwriteDiscount = ApplyShopDiscount ? globalDisc : 0.0; 
+        OverwriteDiscount = ApplyShopDiscount ? discount : 0.0; 
         
         // A threshold of 0 or less shows as 1, the same floor that Save applies.
         PriceThreshold = _globalState.PriceThreshold > 0 ? _globalState.PriceThreshold : 1;
@@ -414,10 +415,10 @@ public partial class PreferencesViewModel : ObservableObject
 
             try 
             {
-                var c = _preferencesService.GetString("CLIENT", "");
-                var s = _preferencesService.GetString("STATION", "");
-                var m = _globalState.MachineId;
-                await _apiService.UpdatePartsPrefAsync(c, s, m, selectedKeepTypes);
+                var clientId = _preferencesService.GetString("CLIENT", "");
+                var station = _preferencesService.GetString("STATION", "");
+                var machineId = _globalState.MachineId;
+                await _apiService.UpdatePartsPrefAsync(clientId, station, machineId, selectedKeepTypes);
             }
             catch (Exception ex) 
             { 
@@ -459,20 +460,20 @@ public partial class PreferencesViewModel : ObservableObject
         // the sources.
         foreach (var source in EmsSources)
         {
-            var s = _globalState.EmsSources.FirstOrDefault(x => x.Name == source.Name);
-            if (s != null)
+            var globalSource = _globalState.EmsSources.FirstOrDefault(x => x.Name == source.Name);
+            if (globalSource != null)
             {
                 var cleanExport = CleanPath(source.ExportPath);
                 var cleanTrader = CleanPath(source.TraderPath);
                 // A change to any one source sends the complete export and trader lists, not just
                 // the source that changed.
-                if (s.ExportPath != cleanExport || s.TraderPath != cleanTrader)
+                if (globalSource.ExportPath != cleanExport || globalSource.TraderPath != cleanTrader)
                 {
                     emsPathChanged = true;
                 }
                 
-                s.ExportPath = cleanExport;
-                s.TraderPath = cleanTrader;
+                globalSource.ExportPath = cleanExport;
+                globalSource.TraderPath = cleanTrader;
                 _preferencesService.SetString(PreferenceKeys.ExportPath(source.Name), cleanExport);
                 _preferencesService.SetString(PreferenceKeys.TraderPath(source.Name), cleanTrader);
                 
@@ -485,10 +486,10 @@ public partial class PreferencesViewModel : ObservableObject
         {
             try
             {
-                var c = _preferencesService.GetString("CLIENT", "");
-                var s = _preferencesService.GetString("STATION", "");
-                var m = _globalState.MachineId;
-                await _apiService.UpdateEmsFolderConfigAsync(c, s, m, cleanExportPaths, cleanTraderPaths);
+                var clientId = _preferencesService.GetString("CLIENT", "");
+                var station = _preferencesService.GetString("STATION", "");
+                var machineId = _globalState.MachineId;
+                await _apiService.UpdateEmsFolderConfigAsync(clientId, station, machineId, cleanExportPaths, cleanTraderPaths);
             }
             catch (Exception ex)
             {
@@ -504,10 +505,10 @@ public partial class PreferencesViewModel : ObservableObject
             _preferencesService.SetInt("PRICE_THRESHOLD", safeThreshold);
             try
             {
-                var c = _preferencesService.GetString("CLIENT", "");
-                var s = _preferencesService.GetString("STATION", "");
-                var m = _globalState.MachineId;
-                await _apiService.SavePriceThresholdAsync(c, s, m, safeThreshold);
+                var clientId = _preferencesService.GetString("CLIENT", "");
+                var station = _preferencesService.GetString("STATION", "");
+                var machineId = _globalState.MachineId;
+                await _apiService.SavePriceThresholdAsync(clientId, station, machineId, safeThreshold);
             }
             catch (Exception ex)
             {

@@ -132,14 +132,14 @@ public partial class AdjustmentWindow : Window
             }
             return;
         }
-        else if (DataContext is AdjustmentViewModel viewModel2 && LineItemsGrid.CurrentColumn == SourceColumn)
+        else if (DataContext is AdjustmentViewModel viewModel && LineItemsGrid.CurrentColumn == SourceColumn)
         {
             if (LineItemsGrid.SelectedItem is not LineItemModel item)
             {
                 return;
             }
 
-            await viewModel2.ShowInventoryMatchesAsync(item);
+            await viewModel.ShowInventoryMatchesAsync(item);
         }
     }
 

@@ -201,7 +201,7 @@ public partial class PromotionalMessageWindow : Window
             return;
         }
 
-        var popupWidth = _owner.ActualWidth;
+        var ownerWidth = _owner.ActualWidth;
         var messageWidth = preserveCurrentSize && ActualWidth > 0
             ? ActualWidth
             : _settings.Width ?? DefaultWidth;
@@ -210,12 +210,12 @@ public partial class PromotionalMessageWindow : Window
         // margin, but never below 200. For example, on a 1280-wide monitor with a 1000-wide owner
         // it becomes max(200, 230) = 230; with a 1200-wide owner it stays at 200 and the pair
         // still overflows.
-        if (popupWidth + messageWidth > monitor.Width)
+        if (ownerWidth + messageWidth > monitor.Width)
         {
-            messageWidth = Math.Max(MinimumMessageWidth, monitor.Width - popupWidth - 50);
+            messageWidth = Math.Max(MinimumMessageWidth, monitor.Width - ownerWidth - 50);
         }
 
-        var totalWidth = popupWidth + messageWidth;
+        var totalWidth = ownerWidth + messageWidth;
         // The owner and message are centred together as one block. With a monitor at 0 that is
         // 1920 wide and a total of 1400, the block starts at 260, the owner sits at 260 and the
         // message at 1260.
@@ -228,11 +228,11 @@ public partial class PromotionalMessageWindow : Window
         Height = preserveCurrentSize && ActualHeight > 0
             ? ActualHeight
             : _settings.Height ?? _owner.ActualHeight;
-        Left = start + popupWidth;
+        Left = start + ownerWidth;
         Top = top;
         Console.WriteLine(
             $"[PK-POSITION] Calculated sidebar totalWidth={totalWidth:F2} start=({start:F2},{top:F2}) " +
-            $"owner=({_owner.Left:F2},{_owner.Top:F2},{popupWidth:F2},{_owner.ActualHeight:F2}) " +
+            $"owner=({_owner.Left:F2},{_owner.Top:F2},{ownerWidth:F2},{_owner.ActualHeight:F2}) " +
             $"popup=({Left:F2},{Top:F2},{Width:F2},{Height:F2})");
     }
 

@@ -59,11 +59,11 @@ public partial class PromotionalMessageWindow : Window
         _onSuppress = onSuppress;
         _onClosed = onClosed;
         Owner = owner;
-        Title = settings.Name ?? ZenbeVo.Desktop.Helpers.Loc.Get("tt_pk_message", "ZenbeVo Message");
+        Title = settings.Name ?? Loc.Get("tt_pk_message", "ZenbeVo Message");
         // The button is shown only when the settings carry a target URL.
         ActionButton.Visibility = settings.TargetUrl is null ? Visibility.Collapsed : Visibility.Visible;
         ActionButton.Content = string.IsNullOrWhiteSpace(settings.ActionName)
-            ? ZenbeVo.Desktop.Helpers.Loc.Get("bt_msg_goto", "More Info")
+            ? Loc.Get("bt_msg_goto", "More Info")
             : settings.ActionName;
         ConfigurePosition();
     }
@@ -102,7 +102,7 @@ public partial class PromotionalMessageWindow : Window
         }
         catch (Exception ex)
         {
-            BrowserErrorText.Text = ZenbeVo.Desktop.Helpers.Loc.Format(
+            BrowserErrorText.Text = Loc.Format(
                 "ms_browser_error",
                 "Unable to initialize the promotion browser.\n\n{0}",
                 ex.Message);
@@ -336,8 +336,8 @@ public partial class PromotionalMessageWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show(
-                ZenbeVo.Desktop.Helpers.Loc.Format("ms_open_browser_error", "Error opening browser: {0}", ex.Message),
-                ZenbeVo.Desktop.Helpers.Loc.Get("tt_error", "Error"),
+                Loc.Format("ms_open_browser_error", "Error opening browser: {0}", ex.Message),
+                Loc.Get("tt_error", "Error"),
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
         }

@@ -15,7 +15,7 @@ public partial class SplashWindow : Window
 
         // Set version from assembly
         var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "4.0.6";
-        VersionTextBlock.Text = ZenbeVo.Desktop.Helpers.Loc.Format("lb_version", "Version {0}", version);
+        VersionTextBlock.Text = Loc.Format("lb_version", "Version {0}", version);
     }
 
     /// <summary>

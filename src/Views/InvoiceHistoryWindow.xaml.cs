@@ -15,13 +15,13 @@ public partial class InvoiceHistoryWindow : Window
     }
 
     /// <summary>Matches non-digit text, which the invoice-number box rejects.</summary>
-    private static readonly Regex DigitsOnlyRegex = new Regex("[^0-9]+");
+    private static readonly Regex NonDigitRegex = new Regex("[^0-9]+");
 
     private void InvoiceNumber_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         // Handling the event drops the typed text, so any input containing a non-digit is
         // rejected; pasted text does not pass through this event.
-        e.Handled = DigitsOnlyRegex.IsMatch(e.Text);
+        e.Handled = NonDigitRegex.IsMatch(e.Text);
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();

@@ -23,7 +23,7 @@ public partial class IssueInvoiceWindow : Window
     }
 
     /// <summary>Matches non-digit text, which digits-only boxes reject.</summary>
-    private static readonly Regex DigitsOnlyRegex = new Regex("[^0-9]+");
+    private static readonly Regex NonDigitRegex = new Regex("[^0-9]+");
 
     /// <summary>
     /// The issue invoice view model.
@@ -33,6 +33,6 @@ public partial class IssueInvoiceWindow : Window
     private void DigitsOnly_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         // Typed text with any non-digit character is blocked; for example "12a" is rejected whole.
-        e.Handled = DigitsOnlyRegex.IsMatch(e.Text);
+        e.Handled = NonDigitRegex.IsMatch(e.Text);
     }
 }

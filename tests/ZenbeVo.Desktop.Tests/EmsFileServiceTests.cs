@@ -6,9 +6,6 @@ namespace ZenbeVo.Desktop.Tests;
 
 public sealed class EmsFileServiceTests : IDisposable
 {
-    private static readonly string[] LinFields =
-        ["LINE_NO", "LINE_IND", "LINE_DESC", "PART_TYPE", "GLASS_FLAG", "OEM_PARTNO", "ALT_PARTNO", "ACT_PRICE", "PART_QTY"];
-
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ems-" + Guid.NewGuid().ToString("N"));
     private readonly string _export;
     private readonly string _trader;
@@ -110,7 +107,7 @@ public sealed class EmsFileServiceTests : IDisposable
         var folder = adjusted ? _trader : _export;
         EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.ENV"), ["ESTFILE_ID", "UNQFILE_ID", "RO_ID"], ["EST1", "U1", "RO5"]);
         EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.AD2"), ["RF_CO_NM", "RF_ADDR1"], ["BODY SHOP", "1 MAIN"]);
-        EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.LIN"), LinFields,
+        EmsTestFiles.WriteDbf(Path.Combine(folder, "E001.LIN"), EmsTestFiles.LinFields,
             ["1", "", "FRONT BUMPER", "PAN", "N", "52119-1", "", "250.5", "1"],
             ["2", "S01", "WINDSHIELD", "PAG", "Y", "GL-2", "ALT-2", "400", "2"],
             ["1", "", "DUPLICATE", "PAN", "N", "X", "", "1", "1"]);
@@ -129,7 +126,7 @@ public sealed class EmsFileServiceTests : IDisposable
     [Fact]
     public async Task LoadLineItems_StopsAtTheFirstBadRow()
     {
-        EmsTestFiles.WriteDbf(Path.Combine(_export, "E001.LIN"), LinFields,
+        EmsTestFiles.WriteDbf(Path.Combine(_export, "E001.LIN"), EmsTestFiles.LinFields,
             ["1", "", "BUMPER", "PAN", "N", "P1", "", "10", "1"],
             ["2", "", "GRILLE", "PAN", "N", "P2", "", "N/A", "1"],
             ["3", "", "HOOD", "PAN", "N", "P3", "", "30", "1"]);

@@ -5,21 +5,17 @@ using System.Text.Json.Serialization;
 
 namespace ZenbeVo.Desktop.Models
 {
-    /// <summary>
-    /// Despite the "InMinutes" names, the defaults 100000 and 600000 match the millisecond unit
-    /// used by RequestIntervalInMilSecs.
-    /// </summary>
     public sealed class PartsParameters
     {
         /// <summary>
         /// Default is 100000.
         /// </summary>
-        public int StartDelayInMinutes { get; set; } = 100000;
+        public int StartDelayInMilSecs { get; set; } = 100000;
 
         /// <summary>
         /// Default is 600000.
         /// </summary>
-        public int IntervalInMinutes { get; set; } = 600000;
+        public int IntervalInMilSecs { get; set; } = 600000;
 
         public int MaxFileId { get; set; }
         public int DoJob { get; set; }

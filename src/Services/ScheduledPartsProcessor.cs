@@ -74,17 +74,16 @@ public sealed class ScheduledPartsProcessor : IScheduledPartsProcessor
         finally { _gate.Release(); }
     }
 
-    /// <summary>The PartsParameters fields named in minutes hold milliseconds.</summary>
     private async Task RunAsync(CancellationToken token)
     {
         _logger.LogInformation("Scheduled uploader started");
         try
         {
-            await Task.Delay(TimeSpan.FromMilliseconds(_parameters.StartDelayInMinutes), token);
+            await Task.Delay(TimeSpan.FromMilliseconds(_parameters.StartDelayInMilSecs), token);
             while (true)
             {
                 await RunOnceAsync(token);
-                await Task.Delay(TimeSpan.FromMilliseconds(_parameters.IntervalInMinutes), token);
+                await Task.Delay(TimeSpan.FromMilliseconds(_parameters.IntervalInMilSecs), token);
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }

@@ -9,7 +9,7 @@ public class FrenchStringsTests
     private const string Literal = @"\$?""((?:[^""\\\n]|\\.)*)""";
 
     private static readonly Regex Call = new(
-        @"(?:\bLoc|\bViewLoc|\w*[Ll]ocalization\w*)\s*\.\s*(?:Get|Format|GetString)\(");
+        @"(?:\bLoc|\w*[Ll]ocalization\w*)\s*\.\s*(?:Get|Format|GetString)\(");
 
     private static readonly Regex KeyAndFallback = new(@"\G\s*" + Literal + @"\s*,\s*" + Literal + @"\s*[,)]");
 

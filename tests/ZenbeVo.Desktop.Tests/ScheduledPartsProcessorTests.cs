@@ -26,7 +26,7 @@ public sealed class ScheduledPartsProcessorTests : IDisposable
         var server = new TestServer((route, _) => route == "collect-parts" ? TestServer.Json("{}") : new HttpResponseMessage(HttpStatusCode.OK));
         var processor = new ScheduledPartsProcessor(state, new EmsFileService(state), server.Api(),
             NullLogger<ScheduledPartsProcessor>.Instance,
-            new PartsParameters { StartDelayInMinutes = 0, IntervalInMinutes = 30, RequestIntervalInMilSecs = 0 });
+            new PartsParameters { StartDelayInMilSecs = 0, IntervalInMilSecs = 30, RequestIntervalInMilSecs = 0 });
         EmsTestFiles.WriteEstimate(export, "E001");
 
         await processor.StartAsync(CancellationToken.None);
